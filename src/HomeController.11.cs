@@ -13,10 +13,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Net.Mail;
 using bratalix.Models;
-using Microsoft.Owin.Security;
-using Microsoft.AspNet.Identity;
-using Microsoft.AspNet.Identity.EntityFramework;
-using Microsoft.AspNet.Identity.Owin;
 using bratalix.Gutils;
 
 namespace bratalix.Controllers

@@ -1,7 +1,6 @@
 namespace bratalix.Controllers
 {
     #region Using Directives
-    using Microsoft.Owin.Security;
     using System;
     using System.Configuration;
     using System.IO;
@@ -14,9 +13,6 @@ namespace bratalix.Controllers
     using System.Data;
     using System.Net.Mail;
     using System.IO.Compression;
-    using ClosedXML.Excel;
-    using ExcelApp = Microsoft.Office.Interop.Excel;
-    using ExcelDataReader;
     using Newtonsoft.Json.Linq;
     using System.Data.SqlClient;
     using System.Windows;
@@ -27,20 +23,12 @@ namespace bratalix.Controllers
     using Newtonsoft.Json;
     using System.Web.Script.Serialization;
 
-    using ClosedXML.Excel;
     using System.ComponentModel.DataAnnotations;
-    using Microsoft.Ajax.Utilities;
     using System.ServiceModel.Channels;
     using Microsoft.SqlServer.Server;
-    using SendGrid.Helpers.Mail;
     using bratalix.Controllers;
     using System.Web.UI;
-    using ExcelDataReader.Log;
-    using static bratalix.Controllers.SSOResponse;
-    using Application = Microsoft.Office.Interop.Excel.Application;
     using System.Web.UI.WebControls;
-    using OfficeOpenXml;
-    using OfficeOpenXml.Style;
     #endregion
     #region Code
 

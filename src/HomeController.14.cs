@@ -8,18 +8,11 @@ using System.Data.SqlClient;
 using bratalix.Gutils;
 using System.Data.OleDb;
 using System.Web.UI.WebControls;
-using bratalix.PaytmHelper;
-using Microsoft.Owin.Security.Cookies;
 
 namespace bratalix.Controllers
 {
     public partial class HomeController : Controller
     {
-        private static string EscapeSql(string value)
-        {
-            return value == null ? null : value.Replace("'", "''");
-        }
-
         public ActionResult printform()
         {
             if (Request.QueryString.Count > 0)

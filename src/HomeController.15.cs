@@ -14,13 +14,9 @@ using System.Security.Cryptography;
 
 using System.Web.Security;
 using System.Security.Principal;
-using bratalix.Models.SalesForce;
 using Newtonsoft.Json.Linq;
 using System.Web.Script.Serialization;
 
-using Microsoft.AspNet.Identity;
-using Microsoft.AspNet.Identity.Owin;
-using Microsoft.Owin.Security;
 
 
 namespace bratalix.Controllers

@@ -6,7 +6,6 @@ using System.Web.Mvc;
 using bratalix.Gutils;
 using System.Data.SqlClient;
 using System.Net.Mail;
-using bratalix.Entities;
 using Razorpay.Api;
 
 namespace bratalix.Controllers

@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
-using System.Data.Entity.Validation;
 using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -23,7 +22,6 @@ using System.Web.Script.Services;
 using Razorpay.Api;
 using paytm;
 using Microsoft.Win32;
-using bratalix.payment;
 using System.Net.Mail;
 
 namespace bratalix.Controllers

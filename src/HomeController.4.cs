@@ -22,12 +22,9 @@ using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
-using RestSharp;
 using System.Web.Script.Serialization;
 using System.Runtime.InteropServices;
-using BrataLix.BrataLix;
 using bratalix.Gutils;
-using bratalix.OBLENIX_Application;
 
 namespace bratalix.Controllers
 {
@@ -54,7 +51,7 @@ namespace bratalix.Controllers
                 {
                     string admissiontype1 = "";
                     string applicationmade1 = "";
-                    string q3 = "select max(studid) as id  from student_online";
+                    string q3 = "select isnull(max(studid),0) as id  from student_online";
                     DataSet dsAssignsm1 = dbu.executeQuery(q3);
                     if (dsAssignsm1 != null && dsAssignsm1.Tables.Count > 0)
                     {

@@ -1,4 +1,3 @@
-using Microsoft.Owin.Host.SystemWeb;
 using Newtonsoft.Json;
 using Razorpay.Api;
 using System;

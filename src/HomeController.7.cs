@@ -1,4 +1,3 @@
-using Paytm;
 using Razorpay.Api;
 using System;
 using System.Collections.Generic;

@@ -413,11 +413,6 @@ namespace bratalix.Controllers
 
         }
 
-        private static string EscapeSqlLiteral(string value)
-        {
-            return value == null ? null : value.Replace("'", "''");
-        }
-
         private bool IsGatewayChecksumValid(string merchantKey, string checksum)
         {
             Dictionary<String, String> parameters = new Dictionary<String, String>();

@@ -12,6 +12,10 @@ using System.IO;
 using System.Web.Script.Serialization;
 using Newtonsoft.Json;
 using Razorpay.Api;
+using System.Collections;
+using System.Collections.Generic;
+using System.Text;
+using paytm;
 
 namespace bratalix.Controllers
 {
@@ -141,5 +145,65 @@ namespace bratalix.Controllers
 
             return student_name;
         }
+
+        public static string orderId;
+        string Nationality = "";
+
+        private int generateappno(string student_id, string courseid, string Applying_year)
+        {
+            SqlParameter[] p = { new SqlParameter("@student_id", student_id ?? ""), new SqlParameter("@courseid", courseid ?? ""), new SqlParameter("@Applying_year", Applying_year ?? "") };
+            DataSet ds = dbu.executeSP(false, "insert into tb_application_no(student_id,courseid,Applying_year) values(@student_id,@courseid,@Applying_year);select @@IDENTITY as appno", p);
+            if (ds != null && ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
+            {
+                return Convert.ToInt32(ds.Tables[0].Rows[0]["appno"]);
+            }
+            return 0;
+        }
+
+        private string CreateRandomPassword(int length)
+        {
+            const string chars = "abcdefghijkmnopqrstuvwxyzABCDEFGHJKLMNPQRSTUVWXYZ23456789";
+            byte[] rb = new byte[length];
+            using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider())
+            {
+                rng.GetBytes(rb);
+            }
+            return new string(rb.Select(b => chars[b % chars.Length]).ToArray());
+        }
+
+        private void insert_sms_mail_result(int is_sms, int is_mail, string result, string student_id, string mobile, string type)
+        {
+            SqlParameter[] p = { new SqlParameter("@is_sms", is_sms), new SqlParameter("@is_mail", is_mail), new SqlParameter("@result", result ?? ""), new SqlParameter("@student_id", student_id ?? ""), new SqlParameter("@mobile", mobile ?? ""), new SqlParameter("@type", type ?? "") };
+            dbu.executeSP(false, "insert into tb_sms_mail_result(is_sms,is_mail,result,student_id,mobile,type,created_on) values(@is_sms,@is_mail,@result,@student_id,@mobile,@type,getdate())", p);
+        }
+
+        private string PreparePOSTForm(string url, Hashtable data)
+        {
+            StringBuilder form = new StringBuilder();
+            form.Append("<form id=\"gatewayform\" name=\"gatewayform\" action=\"" + HttpUtility.HtmlAttributeEncode(url) + "\" method=\"POST\">");
+            foreach (DictionaryEntry entry in data)
+            {
+                form.Append("<input type=\"hidden\" name=\"" + HttpUtility.HtmlAttributeEncode(Convert.ToString(entry.Key)) + "\" value=\"" + HttpUtility.HtmlAttributeEncode(Convert.ToString(entry.Value)) + "\">");
+            }
+            form.Append("</form><script type=\"text/javascript\">document.gatewayform.submit();</script>");
+            return form.ToString();
+        }
+
+        private string PreparePOSTFormPT(string url, Dictionary<string, string> data)
+        {
+            Hashtable fields = new Hashtable();
+            foreach (KeyValuePair<string, string> entry in data)
+            {
+                fields.Add(entry.Key, entry.Value);
+            }
+            fields.Add("CHECKSUMHASH", CheckSum.generateCheckSum(MERCHANT_KEY_PTM, data));
+            return PreparePOSTForm(url, fields);
+        }
+
+        private string mail_common(string fromname, string fromaddress, string body, string email, string subject, string cc) { return new LoginController().mail_common(fromname, fromaddress, body, email, subject, cc); }
+
+        private string sms_common(string msg, string mobile) { return new LoginController().sms_common(msg, mobile); }
+
+        private bool errorlog(string error_msg, string error_action, string error_type, int student_id) { return new LoginController().errorlog(error_msg, error_action, error_type, student_id); }
     }
 }
