@@ -572,6 +572,7 @@ namespace bratalix.Controllers
                                                 _1emailbody += "<tr><td style='padding:10px 0px 0px 10px;'><div style='width: 100%;border-bottom:1px solid #ddd;float:left;'><div style='float: left; width: 338px;'><img src='http://apply-portal.example/img/application/oblenix%20logo.png' style='padding-top: 16px;' alt='OBLENIX' /></div></div></td></tr>";
                                                 _1emailbody += "<br/><br/><br/><br/><tr><td style='padding:10px;'>" + emailbody + "<br/></td></tr><br/><br/><br/><br/>";
                                                 _1emailbody += "</table>";
+                                                mail_common(emailadmissionsendername, emailadmissionsenderemail, _1emailbody, email, mailsubject, emailadmissionfileattachment);
 
                                                 x = "true";
                                             }

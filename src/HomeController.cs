@@ -146,6 +146,11 @@ namespace bratalix.Controllers
             return student_name;
         }
 
+        public ActionResult failurepayment()
+        {
+            return View();
+        }
+
         public static string orderId;
         string Nationality = "";
 

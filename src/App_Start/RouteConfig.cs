@@ -9,12 +9,13 @@ namespace bratalix
         {
             routes.IgnoreRoute("{resource}.axd/{*pathInfo}");
 
+            routes.MapRoute("home", "", new { controller = "Home", action = "Apply" });
             routes.MapRoute("apply", "apply", new { controller = "Home", action = "Apply" });
             routes.MapRoute("verifyemail", "verifyemail", new { controller = "Home", action = "VerifyEmail" });
             routes.MapRoute(
                 name: "Default",
                 url: "{controller}/{action}/{id}",
-                defaults: new { controller = "Home", action = "Apply", id = UrlParameter.Optional }
+                defaults: new { controller = "Home", action = "Index", id = UrlParameter.Optional }
             );
         }
     }

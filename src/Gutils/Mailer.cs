@@ -1,5 +1,9 @@
 using System;
+using System.Configuration;
+using System.IO;
+using System.Net.Configuration;
 using System.Net.Mail;
+using System.Web.Hosting;
 
 namespace bratalix.Gutils
 {
@@ -34,6 +38,14 @@ namespace bratalix.Gutils
                     message.Subject = subject;
                     message.Body = body;
                     message.IsBodyHtml = is_html;
+                    SmtpSection smtp = (SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp");
+                    client.DeliveryMethod = smtp.DeliveryMethod;
+                    if (smtp.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
+                    {
+                        string folder = smtp.SpecifiedPickupDirectory.PickupDirectoryLocation;
+                        client.PickupDirectoryLocation = Path.IsPathRooted(folder) ? folder : HostingEnvironment.MapPath("~/" + folder);
+                        Directory.CreateDirectory(client.PickupDirectoryLocation);
+                    }
                     client.Send(message);
                 }
                 return "Mail Sent";
