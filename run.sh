@@ -14,7 +14,7 @@ wait_port() { for i in $(seq 1 120); do (echo > /dev/tcp/127.0.0.1/$1) 2>/dev/nu
 
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll src/App_Data/schema.sql > "$RUN/sqlserver.log" 2>&1 & pids="$pids $!"
 dotnet stubs/Gateways/bin/Debug/net10.0/Gateways.dll --urls http://127.0.0.1:8090 > "$RUN/gateways.log" 2>&1 & pids="$pids $!"
-(cd src && MONO_IOMAP=all exec fastcgi-mono-server4 --applications=/:"$ROOT/src" --socket=tcp:127.0.0.1:9000 --printlog --loglevels=Standard) > "$RUN/fastcgi.log" 2>&1 & pids="$pids $!"
+(cd src && exec fastcgi-mono-server4 --applications=/:"$ROOT/src" --socket=tcp:127.0.0.1:9000 --printlog --loglevels=Standard) > "$RUN/fastcgi.log" 2>&1 & pids="$pids $!"
 cat > "$RUN/nginx.conf" <<CONF
 daemon off;
 pid $RUN/nginx.pid;

@@ -147,7 +147,7 @@ namespace bratalix.Controllers
                 strgetinfdata = strgetinfdata + "s.tenpassyear as tenthyearofpassing,s.tenmarks as tenthmarks,s.twelvepassyear as twelveyearofpassing,s.twelvemarks as twelvemarks, s.twelveotherstram as twelvemarkspcm,";
                 strgetinfdata = strgetinfdata + "s.grdpassyear as ugyearofpassing,s.grdmarks as ugmarks ,s.grdstram as ugcollege, s.program1,s.program2,s.program3,s.category,s.domicle, ";
                 strgetinfdata = strgetinfdata + "s.address_permanent1 as address1,s.address_permanent2 as address2,s.address_permanent3 as address3,s.address_current2, ";
-                strgetinfdata = strgetinfdata + "s.address_current2 as nricity,s.Ppincode as pincode,s.Pcountry as countrystudied,s.Ccountry as country,s.Cstate as stateid,s.Cstate as cityid, s.appno,s.appcat,s.examcat, ";
+                strgetinfdata = strgetinfdata + "s.address_current2 as nricity,s.Ppincode as pincode,s.Pcountry as countrystudied,s.Ccountry as country,s.Cstate as stateid,s.Ccity as cityid, s.appno,s.appcat,s.examcat, ";
                 strgetinfdata = strgetinfdata + " s.appno,s.score as jeescore,s.examcity as examcity1,s.examcity2 as examcity2,sm.STATENAME,cm.cityname, ";
                 strgetinfdata = strgetinfdata + "  s.Nationality,s.level as ugpg,s.studid,s.grdstram as hiedcationunri,s.twelvecollege as twelvecollege from  student_online s  left join STBL_STATE sm on sm.stid = s.Cstate ";
 

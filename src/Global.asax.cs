@@ -9,6 +9,8 @@ namespace bratalix
         protected void Application_Start()
         {
             RouteConfig.RegisterRoutes(RouteTable.Routes);
+            ViewEngines.Engines.Clear();
+            ViewEngines.Engines.Add(new CaseInsensitiveRazorViewEngine());
         }
     }
 }

@@ -85,7 +85,7 @@ namespace bratalix.Controllers
 
                         string paymentID = Session["paymentId"].ToString();
 
-                        string url = "https://api.razorpay.com/v1/payments/" + paymentID + "";
+                        string url = ConfigurationManager.AppSettings["RAZOR_API_URL"] + "payments/" + paymentID + "";
 
                         WebRequest request = WebRequest.Create(url);
                         request.Method = "GET";

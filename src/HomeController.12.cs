@@ -302,13 +302,12 @@ namespace bratalix.Controllers
                             sSQLStr = "update student_online set SF_Status3='" + u.CleanQueryString(ErrorDescription) + "',SF_Flag=" + SF_Flag + " where studid=" + Convert.ToInt32(Session["student_id"]) + " ";
                             DataSet dsResult = dbu.executeQuery(sSQLStr);
                         }
+                        return RedirectToAction("Apply", new { id = cr.EncryptForQueryString(Convert.ToInt32(Session["student_id"]).ToString()) });
                     }
                     else
                     {
                         loggerpg.write("///////////////////Payment Log For STUDENT APP NO: " + Request.Form["udf4"].ToString() + "Response :" + (ystatus));
                     }
-
-                    return RedirectToAction("Apply", new { id = cr.EncryptForQueryString(Convert.ToInt32(Session["student_id"]).ToString()) });
                 }
                 else
                 {

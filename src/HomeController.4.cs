@@ -301,6 +301,7 @@ namespace bratalix.Controllers
                                 {
                                     Session["courseid"] = courseid;
                                     Session["fname"] = firstname;
+                                    Session["firstname"] = firstname;
                                     Session["lname"] = lastname;
                                     Session["mname"] = middlename;
                                     Session["dob"] = dob;

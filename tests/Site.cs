@@ -95,6 +95,17 @@ namespace PortalTests
             }
         }
 
+        public static string Setting(string key)
+        {
+            return System.Xml.Linq.XDocument.Load(Path.Combine(Root, "src", "Web.config")).Descendants("add").First(e => (string)e.Attribute("key") == key).Attribute("value").Value;
+        }
+
+        // The hidden fields of a form that the site built for a gateway.
+        public static Dictionary<string, string> FormFields(string html)
+        {
+            return Regex.Matches(html, "<input type=\"hidden\" name=\"([^\"]*)\" value=\"([^\"]*)\"").ToDictionary(m => WebUtility.HtmlDecode(m.Groups[1].Value), m => WebUtility.HtmlDecode(m.Groups[2].Value));
+        }
+
         private static string FindRoot()
         {
             var dir = new DirectoryInfo(AppContext.BaseDirectory);

@@ -61,10 +61,6 @@ app.MapPost("/salesforce/lead/step{n:int}", async (int n, HttpRequest req) =>
     return Json(new { id = leadId });
 });
 
-// for tests: what the lead API holds for a lead
-app.MapGet("/salesforce/test/leads/{id}", (string id) =>
-    leads.TryGetValue(id, out var lead) ? Json(lead) : Json(new { message = "not found" }, 404));
-
 // ---- Razorpay API ----
 bool BasicAuth(HttpRequest r)
 {
@@ -148,15 +144,6 @@ app.MapPost("/paytm/test/paid", async (HttpRequest req) =>
     if (string.IsNullOrEmpty(orderId)) return Json(new { message = "ORDERID required" }, 400);
     paytmPaid[orderId] = Str(b["TXNAMOUNT"]) ?? "";
     return Json(new { ORDERID = orderId, STATUS = "TXN_SUCCESS" });
-});
-
-// for tests: sign callback fields as the gateway would ({"key": merchant key, "params": {...}} -> CHECKSUMHASH)
-app.MapPost("/paytm/test/sign", async (HttpRequest req) =>
-{
-    var b = await ReadJson(req) as JsonObject;
-    if (b?["params"] is not JsonObject ps || Str(b["key"]) is not string key) return Json(new { message = "key and params required" }, 400);
-    var d = ps.ToDictionary(kv => kv.Key, kv => Str(kv.Value) ?? "");
-    return Json(new { CHECKSUMHASH = paytm.CheckSum.generateCheckSum(key, d) });
 });
 
 app.Run();

@@ -16,10 +16,10 @@ namespace paytm
 
         public static string generateCheckSum(string key, Dictionary<string, string> parameters)
         {
-            return generateCheckSum(key, Join(parameters));
+            return Sign(key, Join(parameters));
         }
 
-        public static string generateCheckSum(string key, string body)
+        static string Sign(string key, string body)
         {
             var salt = new StringBuilder();
             var rnd = new byte[4];
@@ -30,10 +30,10 @@ namespace paytm
 
         public static bool verifyCheckSum(string key, Dictionary<string, string> parameters, string checksum)
         {
-            return verifyCheckSum(key, Join(parameters), checksum);
+            return Verify(key, Join(parameters), checksum);
         }
 
-        public static bool verifyCheckSum(string key, string body, string checksum)
+        static bool Verify(string key, string body, string checksum)
         {
             try
             {
