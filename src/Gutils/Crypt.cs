@@ -45,7 +45,15 @@ namespace bratalix.Gutils
                 return "";
             }
             string b64 = text.Trim().Replace(' ', '+').Replace('-', '+').Replace('_', '/').TrimEnd('=');
-            return Decrypt(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '='));
+            try
+            {
+                return Decrypt(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '='));
+            }
+            catch (Exception)
+            {
+                // a link whose value was not made by EncryptForQueryString names no one
+                return "";
+            }
         }
 
         private static byte[] Slice(int start, int length)
