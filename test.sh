@@ -13,5 +13,6 @@ if ! grep -q "site on" .run.out; then cat .run.out; kill $RUNPID 2>/dev/null; ex
 curl -s -o /dev/null --max-time 120 http://127.0.0.1:8080/Home/bindyear10
 dotnet test tests --no-build -nologo 2>&1 | tee .run.test
 rc=${PIPESTATUS[0]}
+sed -n 's/.*Failed: *\([0-9]*\), Passed: *\([0-9]*\),.*/\2 passed, \1 failed/p' .run.test | tail -1
 kill $RUNPID; wait $RUNPID 2>/dev/null
 exit $rc

@@ -29,6 +29,20 @@ namespace PortalTests
         }
 
         [Fact]
+        public async Task Applicant_resumes_the_form_at_the_stage_stored_for_them()
+        {
+            Applicant a = await RegisterAndLogIn();
+            Assert.Contains("Welcome Asha (application number " + a.AppNo + ")", await site.Get("/Login/Dashboard"));
+            string resume = Regex.Match(await site.Get("/Application"), "/apply\\?student_id=[^\"]+").Value;
+            Assert.Contains("Step 1 of 4: registration", await new Site().Get("/apply"));
+            Assert.Contains("Step 2 of 4: application fee", await site.Get(resume));
+            Assert.Equal("\"true\"", await site.PostText("/Home/insertstage2", StageTests.AcademicFields()));
+            string page = await new Site().Get(resume);
+            Assert.Contains("Step 4 of 4: address and photo", page);
+            Assert.Contains("value=\"" + a.StudentId + "\"", page);
+        }
+
+        [Fact]
         public async Task Forgot_password_mails_the_password_of_a_registered_applicant_only()
         {
             Applicant a = await new Site().Register();
