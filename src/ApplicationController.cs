@@ -194,7 +194,7 @@ namespace bratalix.Controllers
                     ViewBag.twelvecollege = dsgetprofilepage.Tables[0].Rows[0]["twelvecollege"].ToString();
 
 
-                    ViewBag.countrystudied = getcountryname(Convert.ToInt32(dsgetprofilepage.Tables[0].Rows[0]["countrystudied"]));
+                    ViewBag.countrystudied = getcountryname(int.TryParse(dsgetprofilepage.Tables[0].Rows[0]["countrystudied"].ToString(), out int countrystudied) ? countrystudied : 0);
                     ViewBag.countrystudiedid = dsgetprofilepage.Tables[0].Rows[0]["countrystudied"].ToString();
                     ViewBag.program1 = getprogramname(dsgetprofilepage.Tables[0].Rows[0]["program1"].ToString());
                     ViewBag.program2 = getprogramname(dsgetprofilepage.Tables[0].Rows[0]["program2"].ToString());
@@ -333,7 +333,7 @@ namespace bratalix.Controllers
                                 filepath = filepath.Replace("'", "`");
                                 filepath = filepath.Replace(" ", string.Empty);
                                 uploadpath = Server.MapPath("~/profileimages/");
-                                var extension = System.IO.Path.GetExtension(file.FileName);
+                                var extension = System.IO.Path.GetExtension(file.FileName).ToLower();
                                 if (Session["appno"] != null || Session["fname"] != null)
                                 {
                                     filename = Convert.ToInt32(Session["appno"]) + "_" + Convert.ToString(Session["fname"]) + extension;
@@ -431,9 +431,9 @@ namespace bratalix.Controllers
                 }
             }
 
-            catch (Exception ex)
+            catch (Exception)
             {
-                strsubmittedquery = ex.ToString();
+                strsubmittedquery = "<script>alert('error');window.location.href='/Application/editapplication?view=s'</script>";
             }
 
 

@@ -143,7 +143,7 @@ namespace bratalix.Controllers
                     for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
                     {
                         OnlineApplicantsModels dataModels = new OnlineApplicantsModels();
-                        dataModels.Sno = Convert.ToInt16(ds.Tables[0].Rows[i]["SNO"]);
+                        dataModels.Sno = Convert.ToInt32(ds.Tables[0].Rows[i]["SNO"]);
                         dataModels.StudentID = Convert.ToString(ds.Tables[0].Rows[i]["student_id"]);
                         dataModels.FirstName = Convert.ToString(ds.Tables[0].Rows[i]["first_name"]);
                         dataModels.MiddleName = Convert.ToString(ds.Tables[0].Rows[i]["middle_name"]);

@@ -24,7 +24,7 @@ namespace bratalix.Controllers
         public ActionResult ResponseRazorpay()
         {
 
-            string msg = "";
+            string msg = "failurepayment";
             string razorpay_payment_id = Request.QueryString["razorpay_payment_id"];
             int student_id = Convert.ToInt32(Session["student_id"]);
             Dictionary<string, object> input = new Dictionary<string, object>();
@@ -57,7 +57,7 @@ namespace bratalix.Controllers
                             String FailedGatewayName = Session["appno"].ToString();
 
                             String query3 = @"insert into tb_student_application_Payment_List(feepayment,paymentdate,amount,orderInfo,transactionNo,vpcmessage,Payment_mode,response,ORDERID)
-                                                values('1',getdate(),'" + Session["amount"] + "','" + (Request.QueryString["razorpay_order_id"] ?? "").Replace("'", "''") + "','" + (razorpay_payment_id ?? "").Replace("'", "''") + "','" + text1 + @"','Pay with RazorPay','','" + FailedGatewayName + @"')";
+                                                values('1',getdate(),'" + Session["amount"] + "','" + FailedGatewayName + "','" + (razorpay_payment_id ?? "").Replace("'", "''") + "','" + text1 + @"','Pay with RazorPay','','" + (Request.QueryString["razorpay_order_id"] ?? "").Replace("'", "''") + @"')";
                             DataSet dst3 = dbu.executeQuery(query3);
                             loggerpgpt.write("Response Json :" + query3);
                              return RedirectToAction("Apply", new
@@ -105,7 +105,8 @@ namespace bratalix.Controllers
                             TXNID = jObject["id"].ToString();
                             TXNAMOUNT = Session["amount"].ToString();
                             STATUS = jObject["status"].ToString();
-                            if (STATUS == "captured" || STATUS == "authorized")
+                            // only a payment of the order made in this session, for the fee asked, is a success
+                            if ((STATUS == "captured" || STATUS == "authorized") && jObject["order_id"].ToString() == Convert.ToString(Session["orderId"]) && jObject["amount"].ToString() == (Convert.ToInt32(Session["amount"]) * 100).ToString())
                             {
                                 STATUS = "TXN_SUCCESS";
                             }
@@ -179,7 +180,7 @@ namespace bratalix.Controllers
                             }
                             catch (Exception ex)
                             {
-                                Response.Write("catch message : " + ex.Message.ToString() + ex.StackTrace.ToString());
+                                loggerpgpt.write("catch message : " + ex.Message.ToString() + ex.StackTrace.ToString());
                             }
 
                             try
@@ -245,7 +246,7 @@ namespace bratalix.Controllers
                                                 arq += "\"paymentstatus\":\"Paid\",";
                                                 arq += "\"Status\":\"Paid\",";
 
-                                                arq = arq + "\"paymentdate\":\"" + Convert.ToDateTime(paymentdate).ToString("yyyy-MM-ddTHH:mm:ssZ") + "\",";
+                                                arq = arq + "\"paymentdate\":\"" + Convert.ToDateTime(paymentdate).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ") + "\",";
                                                 arq = arq + "\"ApplicationNo\":\"" + Session["appno"].ToString() + "\",";
                                                 arq += "\"Company\":\"OBLENIX\"";
                                                 arq += "}}";
@@ -322,7 +323,7 @@ namespace bratalix.Controllers
                                                                 }
                                                                 catch (WebException ex)
                                                                 {
-                                                                    var defResponse = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                                                                    var defResponse = ex.Response == null ? ex.Message : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
                                                                     st2 += defResponse;
                                                                     logger.write("//// SalesForce-S3-Paytm-Request" + userName + " - " + aemail + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + defResponse + " /////");
                                                                 }
@@ -337,9 +338,9 @@ namespace bratalix.Controllers
                                                 }
                                                 catch (WebException ex)
                                                 {
-                                                    var defResponse1 = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                                                    var defResponse1 = ex.Response == null ? ex.Message : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
                                                     st2 += defResponse1;
-                                                    logger.write("//// SalesForce-S3-Paytm-TokenRequest" + userName + " - " + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + defResponse1 + " /////");
+                                                    logger.write("//// SalesForce-S3-Paytm-TokenRequest" + userName + " - " + Convert.ToString(Session["email"]) + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + defResponse1 + " /////");
                                                 }
                                                 if (!string.IsNullOrEmpty(st2))
                                                 {
@@ -384,7 +385,7 @@ namespace bratalix.Controllers
                     }
                     catch (Exception ex)
                     {
-
+                        loggerpgpt.write("///////////////////Payment Log For STUDENT APP NO: " + Convert.ToString(Session["appno"]) + " Catch MSG :" + ex.Message);
                     }
                 }
                 else

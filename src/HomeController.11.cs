@@ -65,7 +65,7 @@ namespace bratalix.Controllers
             Session["amount"] = amo;
             string q = "select top 1 appno,fname,email,mobile,studid from student_online where studid='" + Convert.ToInt32(Session["student_id"]) + "'";
             DataSet ds = dbu.executeQuery(q);
-            if (ds != null && ds.Tables[0].Rows.Count > 0)
+            if (amount > 0 && ds != null && ds.Tables[0].Rows.Count > 0)
             {
                 firstName = ds.Tables[0].Rows[0]["fname"].ToString();
                 email = ds.Tables[0].Rows[0]["email"].ToString();

@@ -151,6 +151,10 @@ namespace bratalix.Controllers
                 {
                     string sqlds1 = "insert into tb_student_application_Payment_List(feepayment,paymentdate,amount,orderInfo,\r\n                                                transactionNo,vpcmessage,Payment_mode)\r\n                                                values('" + (paymentVerified ? "1" : "0") + "',getdate(),'" + EscapeSql(Request.Form["amount"].ToString()) + "','" + Convert.ToString(Session["appno"]) + "','" + EscapeSql(txn_id) + "','" + EscapeSql(Request.Form["status"].ToString()) + "','Pay with PayU')";
                     DataSet data1 = dbu.executeQuery(sqlds1);
+                    if (data1 == null)
+                    {
+                        loggerpg.write("///////////////////Payment List insert failed For STUDENT APP NO: " + Request.Form["udf4"].ToString());
+                    }
                 }
                 catch (Exception)
                 {
@@ -200,7 +204,7 @@ namespace bratalix.Controllers
                             strData += "\"paymentsubmode\":\"\",";
                             strData += "\"paymentstatus\":\"Paid\",";
                             strData += "\"Status\":\"Paid\",";
-                            strData += "\"paymentdate\":\"" + DateTime.Parse(paymentdate).ToString("yyyy-MM-ddTHH:mm:ssZ") + "\",";
+                            strData += "\"paymentdate\":\"" + DateTime.Parse(paymentdate).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ") + "\",";
                             strData += "\"ApplicationNo\":\"" + Session["appno"].ToString() + "\",";                                    
                             strData += "\"Company\":\"OBLENIX\"";                                    
                             strData += "}}";
@@ -270,7 +274,7 @@ namespace bratalix.Controllers
                                             }
                                             catch (WebException ex)
                                             {
-                                                string responseFromServer = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                                                string responseFromServer = ex.Response == null ? ex.Message : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
                                                 ErrorDescription += responseFromServer;
                                                 logger.write("//// SalesForce-S3-PayU-Request" + Param2 + " - " + to_dt + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + responseFromServer + " /////");
                                             }
@@ -284,7 +288,7 @@ namespace bratalix.Controllers
                             }
                             catch (WebException ex)
                             {
-                                string responseFromServer = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                                string responseFromServer = ex.Response == null ? ex.Message : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
                                 ErrorDescription += responseFromServer;
                                 logger.write("//// SalesForce-S3-PayU-TokenRequest" + Param2 + " - " + to_dt + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + responseFromServer + " /////");
                             }

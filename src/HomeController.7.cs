@@ -24,9 +24,8 @@ namespace bratalix.Controllers
             string CUST_ID = "";
             var paymentRequest = "init";
             var randomnumbers = new Random();
-            // Next(1000, 9999) excludes the upper bound, so the suffix is always four digits from
-            // 1000 to 9998; two requests can draw the same order id.
-            var Pass = randomnumbers.Next(1000, 9999);
+            // An eight-digit suffix, so that test payments seldom draw an order id used before.
+            var Pass = randomnumbers.Next(10000000, 99999999);
             string orderid = "cus" + Pass.ToString();
             CUST_ID = Pass.ToString();
             str_email = "testuser@example.com";
@@ -64,8 +63,8 @@ namespace bratalix.Controllers
         [HttpPost]
         public ActionResult PaymentPT()
         {
-            // Amount stays 0 when the nationality or student id is missing in session, or when
-            // nationality matches neither branch; a form with TXN_AMOUNT 0 is still built.
+            // Amount stays 0 when the nationality or student id is missing in session; no form is
+            // built then.
             int amount = 0;
             try
             {
@@ -74,14 +73,13 @@ namespace bratalix.Controllers
                     if (Session["student_id"] != null)
                     {
                         // Indian applicants get the INR fee only when sfb_schoolcountry is "111";
-                        // an Indian applicant with any other school country matches neither branch
-                        // and keeps amount 0. A null sfb_schoolcountry throws here and lands in
-                        // the catch.
+                        // as in Payment, an applicant who studied in another country gets the USD
+                        // fee. A null sfb_schoolcountry throws here and lands in the catch.
                         if (Session["typeofnation"].ToString() == "indian" && Session["sfb_schoolcountry"].ToString() == "111")
                         {
                             amount = checkpaymentamount("inr");
                         }
-                        else if (Session["typeofnation"].ToString() == "nri")
+                        else if (Session["typeofnation"].ToString() == "nri" || Session["sfb_schoolcountry"].ToString() != "111")
                         {
                             amount = checkpaymentamount("usd");
                         }
@@ -105,7 +103,7 @@ namespace bratalix.Controllers
             DataSet dsgetstudid = dbu.executeQuery(cmd);
             var paymentRequest = "init";
             // Tables[0] is read directly, so a non-null DataSet with no tables throws here.
-            if (dsgetstudid != null && dsgetstudid.Tables[0].Rows.Count > 0)
+            if (amount > 0 && dsgetstudid != null && dsgetstudid.Tables[0].Rows.Count > 0)
             {
                 CUST_ID = dsgetstudid.Tables[0].Rows[0]["studid"].ToString();
                 str_email = dsgetstudid.Tables[0].Rows[0]["email"].ToString();

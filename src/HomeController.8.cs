@@ -81,7 +81,7 @@ namespace bratalix.Controllers
 
             bool checksumValid = IsGatewayChecksumValid(merchantkey, CHECKSUMHASH);
 
-            string Switch = "";
+            string Switch = "failurepayment";
 
             String ResponseData = "";
             ResponseData += "/****/ ORDERID : " + ORDERIDR;
@@ -170,7 +170,7 @@ namespace bratalix.Controllers
             catch (Exception ex)
             {
 
-                Response.Write("catch message : " + ex.Message.ToString() + ex.StackTrace.ToString());
+                loggerpgpt.write("catch message : " + ex.Message.ToString() + ex.StackTrace.ToString());
             }
 
             //Payment_Link_paytm Log
@@ -202,7 +202,7 @@ namespace bratalix.Controllers
             }
             catch (Exception ex)
             {
-                Response.Write("catch message : " + ex.Message.ToString() + ex.StackTrace.ToString());
+                loggerpgpt.write("catch message : " + ex.Message.ToString() + ex.StackTrace.ToString());
             }
 
             try
@@ -262,7 +262,7 @@ namespace bratalix.Controllers
                                 dataBody += "\"paymentsubmode\":\"" + PAYMENTMODE + "\",";
                                 dataBody += "\"paymentstatus\":\"Paid\",";
                                 dataBody += "\"Status\":\"Paid\",";
-                                dataBody += "\"paymentdate\":\"" + DateTime.Parse(paymentDate).ToString("yyyy-MM-ddTHH:mm:ssZ") + "\",";
+                                dataBody += "\"paymentdate\":\"" + DateTime.Parse(paymentDate).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ") + "\",";
                                 dataBody += "\"ApplicationNo\":\"" + Session["appno"].ToString() + "\",";
                                 dataBody += "\"Company\":\"OBLENIX\"";
                                 dataBody += "}}";
@@ -349,7 +349,7 @@ namespace bratalix.Controllers
 
                                                 catch (WebException wex)
                                                 {
-                                                    var send_req = new StreamReader(wex.Response.GetResponseStream()).ReadToEnd();
+                                                    var send_req = wex.Response == null ? wex.Message : new StreamReader(wex.Response.GetResponseStream()).ReadToEnd();
                                                     fpsfResult += send_req;
                                                     logger.write("//// SalesForce-S3-Paytm-Request" + firstName + " - " + emailId + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + send_req + " /////");
                                                 }
@@ -365,9 +365,9 @@ namespace bratalix.Controllers
                                 }
                                 catch (WebException wex)
                                 {
-                                    var send_req = new StreamReader(wex.Response.GetResponseStream()).ReadToEnd();
+                                    var send_req = wex.Response == null ? wex.Message : new StreamReader(wex.Response.GetResponseStream()).ReadToEnd();
                                     fpsfResult += send_req;
-                                    logger.write("//// SalesForce-S3-Paytm-TokenRequest" + firstName + " - " + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + send_req + " /////");
+                                    logger.write("//// SalesForce-S3-Paytm-TokenRequest" + firstName + " - " + Convert.ToString(Session["email"]) + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + send_req + " /////");
 
                                 }
 

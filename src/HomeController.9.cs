@@ -41,7 +41,7 @@ namespace bratalix.Controllers
                             }
 
                         }
-                        if (Session["typeofnation"].ToString() == "nri")
+                        if (Session["typeofnation"].ToString() == "nri" || Session["sfb_schoolcountry"].ToString() != "111")
                         {
                             Nationality = "USD";
                             amount = checkpaymentamount("usd");
@@ -51,15 +51,14 @@ namespace bratalix.Controllers
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
-
-
+                errorlog(e.ToString(), "paymentrazorpay", "payment", Convert.ToInt32(Session["student_id"]));
             }
             string tamount = amount.ToString();
             string query = "select top 1 appno,fname,email,mobile,studid from student_online where studid='" + Convert.ToInt32(Session["student_id"]) + "'";
             DataSet ds = dbu.executeQuery(query);
-            if (ds != null && ds.Tables[0].Rows.Count > 0)
+            if (amount > 0 && ds != null && ds.Tables[0].Rows.Count > 0)
             {
                 OAM.Name = ds.Tables[0].Rows[0]["fname"].ToString();
                 OAM.email = ds.Tables[0].Rows[0]["email"].ToString();
@@ -80,7 +79,7 @@ namespace bratalix.Controllers
 
                 Razorpay.Api.Order order = client.Order.Create(options);
 
-                HomeController.orderId = order["id"].ToString();
+                Session["orderId"] = order["id"].ToString();
                 OAM.orderId = order["id"].ToString();
             }
 

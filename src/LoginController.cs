@@ -172,7 +172,7 @@ namespace bratalix.Controllers
                 {
                     ma.cc = cc;
                 }
-                ma.bcc = "dev1@vendor.example,dev2@vendor.example";
+                ma.bcc = "";
                 strQuery = ma.send();
             }
             catch (Exception ex)
@@ -189,7 +189,7 @@ namespace bratalix.Controllers
             string smssendSuccess = "";
             try
             {
-                string URL = "http://bulkpush.mytoday.com/BulkSms/SingleMsgApi?feedid=YOUR_FEED_ID&username=YOUR_USERNAME&password=YOUR_PASSWORD&To=" + mobile + "&Text=" + msg + "&time=&senderid=UPESIN";
+                string URL = "http://bulkpush.mytoday.com/BulkSms/SingleMsgApi?feedid=YOUR_FEED_ID&username=YOUR_USERNAME&password=YOUR_PASSWORD&To=" + HttpUtility.UrlEncode(mobile) + "&Text=" + HttpUtility.UrlEncode(msg) + "&time=&senderid=UPESIN";
                 try
                 {
                     System.Net.HttpWebRequest objRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(URL);
@@ -273,7 +273,7 @@ namespace bratalix.Controllers
                 var smsbody = "Thank you for showing interest in OBLENIX Dehradun. Your OTP to access OBLENIX application form is " + R + ".";
                 type = R;
 
-                string URL = "http://bulkpush.mytoday.com/BulkSms/SingleMsgApi?feedid=YOUR_FEED_ID&username=YOUR_USERNAME&password=YOUR_PASSWORD&To=" + phone + "&Text=" + smsbody + "&time=&senderid=UPESEN";
+                string URL = "http://bulkpush.mytoday.com/BulkSms/SingleMsgApi?feedid=YOUR_FEED_ID&username=YOUR_USERNAME&password=YOUR_PASSWORD&To=" + HttpUtility.UrlEncode(phone) + "&Text=" + HttpUtility.UrlEncode(smsbody) + "&time=&senderid=UPESEN";
                 try
                 {
                     System.Net.HttpWebRequest objRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(URL);
@@ -335,7 +335,7 @@ namespace bratalix.Controllers
                     Session["userotp"] = R;
 
 
-                    type = "Enter OTP sent to your mobile number or Email ID" + "###" + R;
+                    type = "Enter OTP sent to your mobile number or Email ID";
                 }
                 else
                 {

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace PortalTests
@@ -12,6 +13,15 @@ namespace PortalTests
             Applicant a = await new Site().Register();
             var response = await site.Post("/Login", ("email", a.Email), ("password", a.Password));
             Assert.Equal("/Application?continueS=user", response.Headers.Location.OriginalString);
+        }
+
+        [Fact]
+        public async Task Login_otp_is_mailed_to_the_registered_applicant_and_not_told_in_the_answer()
+        {
+            Applicant a = await new Site().Register();
+            string answer = await site.PostText("/Login/generateotp", ("phone", ""), ("emailTo", a.Email + " "));
+            Assert.Equal("\"Enter OTP sent to your mobile number or Email ID\"", answer);
+            Assert.Matches(@"application form is \d{4}\.", Site.Mail(a.Email, "OBLENIX | Application Form OTP"));
         }
 
         [Fact]

@@ -20,6 +20,18 @@ namespace PortalTests
             return Hex(SHA512.HashData(Encoding.UTF8.GetBytes(text)));
         }
 
+        private static string Order(string page)
+        {
+            return Regex.Match(page, @"order_[0-9a-f]+").Value;
+        }
+
+        private static async Task RegisterPayment(string payment, string order, int amount)
+        {
+            var registered = await new HttpClient().PostAsync("http://127.0.0.1:8090/razorpay/test/payments",
+                new StringContent("{\"id\":\"" + payment + "\",\"order_id\":\"" + order + "\",\"amount\":" + amount + ",\"currency\":\"USD\"}", Encoding.UTF8, "application/json"));
+            Assert.Equal(HttpStatusCode.OK, registered.StatusCode);
+        }
+
         private static void AssertPaid(Applicant a, bool paid)
         {
             Assert.Equal(paid ? "1" : "0", Site.Scalar("select isnull(feepayment,0) from student_online where studid=@p0", a.StudentId));
@@ -69,7 +81,8 @@ namespace PortalTests
                 ["PAYMENTMODE"] = "UPI", ["CURRENCY"] = "INR", ["RESPCODE"] = "01", ["RESPMSG"] = "Txn Success", ["GATEWAYNAME"] = "PPBL", ["MERC_UNQ_REF"] = form["MERC_UNQ_REF"] };
             string checksum = paytm.CheckSum.generateCheckSum(key, callback);
             callback["TXNAMOUNT"] = "1.00";
-            await new Site().Post("/Home/responsepaymentpt", callback.Select(p => (p.Key, p.Value)).Append(("CHECKSUMHASH", checksum)).ToArray());
+            var tampered = await new Site().Post("/Home/responsepaymentpt", callback.Select(p => (p.Key, p.Value)).Append(("CHECKSUMHASH", checksum)).ToArray());
+            Assert.Equal("/Home/failurepayment", tampered.Headers.Location.OriginalString);
             AssertPaid(a, false);
 
             callback["TXNAMOUNT"] = "1500.00";
@@ -79,30 +92,60 @@ namespace PortalTests
         }
 
         [Fact]
-        public async Task Razorpay_order_is_created_and_only_a_captured_payment_with_a_valid_signature_pays_the_fee()
+        public async Task Razorpay_order_is_created_and_only_a_captured_payment_of_that_order_and_fee_with_a_valid_signature_pays_the_fee()
         {
             Applicant a = await site.Register("nri");
-            string page = await site.PostText("/Home/PaymentRazorpay");
-            string order = Regex.Match(page, @"order_[0-9a-f]+").Value;
+            string order = Order(await site.PostText("/Home/PaymentRazorpay"));
             Assert.NotEqual("", order);
+            var other = new Site();
+            await other.Register("nri");
+            string otherOrder = Order(await other.PostText("/Home/PaymentRazorpay"));
             string secret = Site.Setting("RAZOR_key_secret");
-            Func<string, string> sign = payment => Hex(HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret), Encoding.UTF8.GetBytes(order + "|" + payment)));
+            Func<string, string, string> sign = (o, payment) => Hex(HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret), Encoding.UTF8.GetBytes(o + "|" + payment)));
+            Func<string, string, string, string> back = (payment, o, signature) => "/Home/ResponseRazorpay?razorpay_payment_id=" + payment + "&razorpay_order_id=" + o + "&razorpay_signature=" + signature;
 
-            await site.Get("/Home/ResponseRazorpay?razorpay_payment_id=pay_unpaid1&razorpay_order_id=" + order + "&razorpay_signature=" + sign("pay_unpaid1"));
+            var unpaid = await site.Http.GetAsync(back("pay_unpaid1", order, sign(order, "pay_unpaid1")));
+            Assert.Equal("/Home/failurepayment", unpaid.Headers.Location.OriginalString);
+            AssertPaid(a, false);
+
+            // another applicant's payment of their own order, and a payment of this order for less than the fee
+            string others = "pay_o" + Environment.TickCount64, cheaper = "pay_c" + Environment.TickCount64;
+            await RegisterPayment(others, otherOrder, 5000);
+            await RegisterPayment(cheaper, order, 100);
+            await site.Get(back(others, otherOrder, sign(otherOrder, others)));
+            await site.Get(back(cheaper, order, sign(order, cheaper)));
             AssertPaid(a, false);
 
             string payment = "pay_" + Environment.TickCount64;
-            var gateway = new HttpClient();
-            var registered = await gateway.PostAsync("http://127.0.0.1:8090/razorpay/test/payments",
-                new StringContent("{\"id\":\"" + payment + "\",\"order_id\":\"" + order + "\",\"amount\":5000,\"currency\":\"USD\"}", Encoding.UTF8, "application/json"));
-            Assert.Equal(HttpStatusCode.OK, registered.StatusCode);
-            await site.Get("/Home/ResponseRazorpay?razorpay_payment_id=" + payment + "&razorpay_order_id=" + order + "&razorpay_signature=" + sign("pay_other"));
+            await RegisterPayment(payment, order, 5000);
+            await site.Get(back(payment, order, sign(order, "pay_other")));
             AssertPaid(a, false);
             Assert.Equal("TXN_FAILURE", Site.Scalar("select vpcmessage from tb_student_application_Payment_List where transactionNo=@p0", payment));
 
-            await site.Get("/Home/ResponseRazorpay?razorpay_payment_id=" + payment + "&razorpay_order_id=" + order + "&razorpay_signature=" + sign(payment));
+            await site.Get(back(payment, order, sign(order, payment)));
             AssertPaid(a, true);
             Assert.Equal("Pay with Razor", Site.Scalar("select Payment_mode from student_online where studid=@p0", a.StudentId));
+        }
+
+        [Fact]
+        public async Task Indian_applicant_schooled_abroad_is_asked_the_usd_fee_by_Paytm_and_Razorpay()
+        {
+            string email = "abroad" + Environment.TickCount64 + "@example.org";
+            var fields = Site.Stage1Fields(email, "8" + Random.Shared.Next(100000000, 999999999), "indian", "").Select(f => f.Item1 == "schoolcountry" ? (f.Item1, "231") : f).ToArray();
+            Assert.Equal("\"true\"", await site.PostText("/Home/insertstage1", fields));
+            Assert.Equal("50", Site.FormFields(await site.PostText("/Home/PaymentPT"))["TXN_AMOUNT"]);
+            Assert.NotEqual("", Order(await site.PostText("/Home/PaymentRazorpay")));
+        }
+
+        [Fact]
+        public async Task Logged_in_applicant_whose_session_lacks_the_fee_details_is_sent_no_zero_amount_payment()
+        {
+            Applicant a = await new Site().Register();
+            await site.Post("/Login", ("email", a.Email), ("password", a.Password));
+            await site.Get("/apply");
+            Assert.DoesNotContain("name=\"hash\"", await site.PostText("/Home/Payment"));
+            Assert.DoesNotContain("TXN_AMOUNT", await site.PostText("/Home/PaymentPT"));
+            Assert.Equal("", Order(await site.PostText("/Home/PaymentRazorpay")));
         }
     }
 }

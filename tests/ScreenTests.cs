@@ -80,6 +80,8 @@ namespace PortalTests
             Assert.Equal("Doon School|5 Mall Road|old.jpg", Site.Scalar("select twelvecollege+'|'+address_permanent1+'|'+uploadimg from student_online where studid=@p0", a.StudentId));
             Assert.Equal("3", Site.Scalar("select Ccity from student_online where studid=@p0", a.StudentId));
             Assert.Contains("New Delhi", await site.Get("/Application/printform"));
+            Site.Scalar("update student_online set Pcountry = NULL where studid=@p0", a.StudentId);
+            Assert.Contains(a.Email, await site.Get("/Application/editapplication"));
         }
 
         [Fact]
@@ -129,7 +131,15 @@ namespace PortalTests
             string states = await site.Get("/BackOffice/State");
             Assert.Contains("Uttarakhand", states);
             Assert.Contains("Nepal", states);
-            Assert.Contains(">" + a.StudentId + "<", await site.Get("/BackOffice/OnlineApplicants"));
+            Site.Scalar("declare @i int = 1 while @i <= 32768 begin insert into student_online(studid, fname) values(-@i, 'Bulk') set @i = @i + 1 end");
+            try
+            {
+                Assert.Contains(">" + a.StudentId + "<", await site.Get("/BackOffice/OnlineApplicants"));
+            }
+            finally
+            {
+                Site.Scalar("delete from student_online where studid < 0");
+            }
             await site.Get("/BackOffice/Logout");
             Assert.StartsWith("/BackOffice", (await site.Http.GetAsync("/BackOffice/Dashboard")).Headers.Location.OriginalString);
         }

@@ -55,7 +55,7 @@ app.MapPost("/salesforce/lead/step{n:int}", async (int n, HttpRequest req) =>
     }
     string leadId = Str(data["id"]);
     if (string.IsNullOrEmpty(leadId) || !leads.TryGetValue(leadId, out var lead))
-        return Json(new { id = (string)null, message = "No lead with id '" + leadId + "'" });
+        return Json(new { message = "No lead with id '" + leadId + "'" });
     lock (lead)
         foreach (var kv in data.ToList()) if (kv.Key != "id") lead[kv.Key] = kv.Value?.DeepClone();
     return Json(new { id = leadId });
@@ -76,6 +76,7 @@ app.MapPost("/razorpay/v1/orders", async (HttpRequest req) =>
     var body = await ReadJson(req) as JsonObject;
     if (body == null || !long.TryParse(Str(body["amount"]), out long amount) || amount < 0)
         return RzpError("The amount must be an integer.", 400);
+    if (amount < 100) return RzpError("Order amount less than minimum amount allowed", 400);
     string id = NewId("order_");
     var order = new JsonObject
     {
