@@ -87,7 +87,7 @@ namespace bratalix.Controllers
                 str += "<option Value='0' selected >Select Year *</option> ";
                 for (int i = 1; i < 18; i++)
                 {
-                    str += "<option Value='" + DateTime.Now.AddYears(-i).ToString() + "' >" + DateTime.Now.AddYears(-i).Year.ToString() + "</option> ";
+                    str += "<option Value='" + DateTime.Now.AddYears(-i).Year.ToString() + "' >" + DateTime.Now.AddYears(-i).Year.ToString() + "</option> ";
                 }
             }
             else if (type == "yes")
@@ -257,7 +257,7 @@ namespace bratalix.Controllers
                 string to = phone;
                 try
                 {
-                    url2 = "http://bulkpush.mytoday.com/BulkSms/SingleMsgApi?feedid=YOUR_FEED_ID&username=YOUR_USERNAME&password=YOUR_PASSWORD" + "&To=" + to + "&Text=" + msg + "&time=&senderid=UPESEN";
+                    url2 = "http://bulkpush.mytoday.com/BulkSms/SingleMsgApi?feedid=YOUR_FEED_ID&username=YOUR_USERNAME&password=YOUR_PASSWORD" + "&To=" + HttpUtility.UrlEncode(to) + "&Text=" + msg + "&time=&senderid=UPESEN";
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url2);
                     request.Method = "GET";
                     HttpWebResponse response = (HttpWebResponse)request.GetResponse();
@@ -268,7 +268,7 @@ namespace bratalix.Controllers
                 }
                 catch (Exception e2)
                 {
-                    res_str = e2.ToString();
+                    res_str = "<ERROR>" + e2.ToString();
                 }
 
 
@@ -376,9 +376,11 @@ namespace bratalix.Controllers
             byte[] message = Encoding.UTF8.GetBytes(text);
             UnicodeEncoding UE = new UnicodeEncoding();
             byte[] hashValue;
-            SHA512Managed hashString = new SHA512Managed();
             string hex = "";
-            hashValue = hashString.ComputeHash(message);
+            using (SHA512Managed hashString = new SHA512Managed())
+            {
+                hashValue = hashString.ComputeHash(message);
+            }
             foreach (byte x in hashValue)
             {
                 hex += String.Format("{0:x2}", x);

@@ -99,7 +99,8 @@ namespace bratalix.Controllers
                     }
                     catch (Exception ex)
                     {
-                        app_fee_master_Amount = Convert.ToDecimal(dscurr.Tables[0].Rows[0]["AmountCurrencyWise"].ToString());
+                        if (dscurr.Tables[0].Rows[0]["AmountCurrencyWise"].ToString() != "")
+                            app_fee_master_Amount = Convert.ToDecimal(dscurr.Tables[0].Rows[0]["AmountCurrencyWise"].ToString());
                     }
                 }
                 else

@@ -75,6 +75,7 @@ namespace bratalix.Controllers
             {
                 
                 string student_id_cookie = cr.DecryptForQueryString(student_id);
+                string own_student_id = Convert.ToString(Session["student_id"]);
                 if (Request.QueryString.Count > 0)
                 {
                     string sql = "";
@@ -87,6 +88,10 @@ namespace bratalix.Controllers
                     DataSet ds1 = dbu.executeQuery(sql);
                     if (ds1 != null && ds1.Tables[0].Rows.Count > 0)
                     {
+                        if (student_id_cookie != own_student_id)
+                        {
+                            return RedirectToAction("Index", "Login", new { @id = "s3Wm" });
+                        }
                         Session["stage"] = Convert.ToInt32(ds1.Tables[0].Rows[0]["complete_stage"]);
                         Session["email"] = ds1.Tables[0].Rows[0]["email"].ToString();
                         Session["phone"] = ds1.Tables[0].Rows[0]["mobile"].ToString();

@@ -76,7 +76,7 @@ namespace bratalix.Controllers
                         {
                             if (System.IO.Directory.Exists(serverpath))
                             {
-                                if (extension1 == ".png" || extension1 == ".jpg" || extension1 == ".jpeg" || extension1 == ".PNG" || extension1 == ".JPG" || extension1 == ".JPEG")
+                                if (extension1.ToLower() == ".png" || extension1.ToLower() == ".jpg" || extension1.ToLower() == ".jpeg")
                                 {
                                     file.SaveAs(path);
 
@@ -144,15 +144,15 @@ namespace bratalix.Controllers
 
                     #region New JSON
                     var strAuthJson = "{\"data\":{";
-                    strAuthJson = strAuthJson + "\"id\":\"" + sfId4 + "\",";
-                    strAuthJson = strAuthJson + "\"Citypreference1\":\"" + examcity1 + "\",";
-                    strAuthJson = strAuthJson + "\"Citypreference2\":\"" + examcity2 + "\",";
-                    strAuthJson = strAuthJson + "\"Category\":\"" + getCategoryName(caste) + "\",";
-                    strAuthJson = strAuthJson + "\"Areyoudomicileofuttrakhand\":\"" + domicile + "\",";
-                    strAuthJson = strAuthJson + "\"Houseno\":\"" + address1 + "\",";
-                    strAuthJson = strAuthJson + "\"Careof\":\"" + address2 + "\",";
-                    strAuthJson = strAuthJson + "\"Address\":\"" + address3 + "\",";
-                    strAuthJson = strAuthJson + "\"Pincode\":\"" + pincode + "\",";
+                    strAuthJson = strAuthJson + "\"id\":\"" + HttpUtility.JavaScriptStringEncode(sfId4) + "\",";
+                    strAuthJson = strAuthJson + "\"Citypreference1\":\"" + HttpUtility.JavaScriptStringEncode(examcity1) + "\",";
+                    strAuthJson = strAuthJson + "\"Citypreference2\":\"" + HttpUtility.JavaScriptStringEncode(examcity2) + "\",";
+                    strAuthJson = strAuthJson + "\"Category\":\"" + HttpUtility.JavaScriptStringEncode(getCategoryName(caste)) + "\",";
+                    strAuthJson = strAuthJson + "\"Areyoudomicileofuttrakhand\":\"" + HttpUtility.JavaScriptStringEncode(domicile) + "\",";
+                    strAuthJson = strAuthJson + "\"Houseno\":\"" + HttpUtility.JavaScriptStringEncode(address1) + "\",";
+                    strAuthJson = strAuthJson + "\"Careof\":\"" + HttpUtility.JavaScriptStringEncode(address2) + "\",";
+                    strAuthJson = strAuthJson + "\"Address\":\"" + HttpUtility.JavaScriptStringEncode(address3) + "\",";
+                    strAuthJson = strAuthJson + "\"Pincode\":\"" + HttpUtility.JavaScriptStringEncode(pincode) + "\",";
                     strAuthJson = strAuthJson + "\"ApplicationNo\":\"" + Session["appno"].ToString() + "\",";                    
                     strAuthJson = strAuthJson + "\"Company\":\"OBLENIX\"";
                     strAuthJson = strAuthJson + "}}";
@@ -214,7 +214,7 @@ namespace bratalix.Controllers
                                                 var js1 = new JavaScriptSerializer();
                                                 dynamic responseobjText = js1.Deserialize<object>(result5);
 
-                                                if (responseobjText["id"] != null)
+                                                if (responseobjText.ContainsKey("id") && responseobjText["id"] != null)
                                                 {
                                                     if (!string.IsNullOrEmpty(responseobjText["id"]))
                                                     {
@@ -244,7 +244,8 @@ namespace bratalix.Controllers
                                     catch (WebException e)
                                     {
                                         string responseText7;
-                                        responseText7 = new StreamReader(e.Response.GetResponseStream()).ReadToEnd();
+                                        responseText7 = e.Response == null ? e.Message : new StreamReader(e.Response.GetResponseStream()).ReadToEnd();
+                                        if (e.Response != null) e.Response.Close();
                                         str4 = str4 + responseText7;
 
                                         logger.write("//// SalesForce-S4-Request" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + responseText7 + " /////");
@@ -262,7 +263,8 @@ namespace bratalix.Controllers
                     catch (WebException e)
                     {
                         string responseText6;
-                        responseText6 = new StreamReader(e.Response.GetResponseStream()).ReadToEnd();
+                        responseText6 = e.Response == null ? e.Message : new StreamReader(e.Response.GetResponseStream()).ReadToEnd();
+                        if (e.Response != null) e.Response.Close();
                         str4 = str4 + responseText6;
 
                         logger.write("//// SalesForce-S4-TokenRequest" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + responseText6 + " /////");
@@ -317,7 +319,7 @@ namespace bratalix.Controllers
                 errorlog(ex.ToString(), "insertstage4", "form", Convert.ToInt32(Session["student_id"]));
                 return Redirect("/apply?student_id=" + cr.EncryptForQueryString(hdnstudentid));
             }
-            return RedirectToAction(selectquery);
+            return Redirect("/apply?student_id=" + cr.EncryptForQueryString(hdnstudentid));
         }
     }
 }

@@ -266,7 +266,7 @@ namespace bratalix.Controllers
                                         SourceSource1 = source;
                                     }
                                 }
-                                if(Bcode != "" && Bcode != null)
+                                if(Bcode != "" && Bcode != null && Bcode != "Mobileapp")
                                 {
                                     SourceSource = "Bookseller";
                                     SourceSource1 = Bcodes;
@@ -364,45 +364,45 @@ namespace bratalix.Controllers
                                             {
                                                 
                                                 string sforcedata = "{\"data\":{";
-                                                sforcedata = sforcedata + "\"FirstName\":\"" + firstname + "\",";
-                                                sforcedata = sforcedata + "\"MiddleName\":\"" + middlename + "\",";
-                                                sforcedata = sforcedata + "\"LastName\":\"" + lastname + "\",";
-                                                sforcedata = sforcedata + "\"DOB\":\"" + dob + "\",";
-                                                sforcedata = sforcedata + "\"Gender\":\"" + typeofgender + "\",";
-                                                sforcedata = sforcedata + "\"Email\":\"" + email + "\",";
-                                                sforcedata = sforcedata + "\"MobilePhone\":\"" + phone + "\",";
+                                                sforcedata = sforcedata + "\"FirstName\":\"" + HttpUtility.JavaScriptStringEncode(firstname) + "\",";
+                                                sforcedata = sforcedata + "\"MiddleName\":\"" + HttpUtility.JavaScriptStringEncode(middlename) + "\",";
+                                                sforcedata = sforcedata + "\"LastName\":\"" + HttpUtility.JavaScriptStringEncode(lastname) + "\",";
+                                                sforcedata = sforcedata + "\"DOB\":\"" + HttpUtility.JavaScriptStringEncode(dob) + "\",";
+                                                sforcedata = sforcedata + "\"Gender\":\"" + HttpUtility.JavaScriptStringEncode(typeofgender) + "\",";
+                                                sforcedata = sforcedata + "\"Email\":\"" + HttpUtility.JavaScriptStringEncode(email) + "\",";
+                                                sforcedata = sforcedata + "\"MobilePhone\":\"" + HttpUtility.JavaScriptStringEncode(phone) + "\",";
                                                 sforcedata = sforcedata + "\"ResidentType\":\"" + (typeofnation == "indian" ? "Indian Resident" : "NRI/ International Student") + "\",";
-                                                sforcedata = sforcedata + "\"Country\":\"" + getCountryName(country) + "\",";
-                                                sforcedata = sforcedata + "\"State\":\"" + (typeofnation == "indian" ? getStateName(state) : "") + "\",";
-                                                sforcedata = sforcedata + "\"IndiaCity\":\"" + (typeofnation == "indian" ? getCityName(indiancity) : nricity) + "\",";
-                                                sforcedata = sforcedata + "\"City\":\"" + (typeofnation == "indian" ? getCityName(indiancity) : nricity) + "\",";
+                                                sforcedata = sforcedata + "\"Country\":\"" + HttpUtility.JavaScriptStringEncode(getCountryName(country)) + "\",";
+                                                sforcedata = sforcedata + "\"State\":\"" + HttpUtility.JavaScriptStringEncode(typeofnation == "indian" ? getStateName(state) : "") + "\",";
+                                                sforcedata = sforcedata + "\"IndiaCity\":\"" + HttpUtility.JavaScriptStringEncode(typeofnation == "indian" ? getCityName(indiancity) : nricity) + "\",";
+                                                sforcedata = sforcedata + "\"City\":\"" + HttpUtility.JavaScriptStringEncode(typeofnation == "indian" ? getCityName(indiancity) : nricity) + "\",";
                                                 sforcedata = sforcedata + "\"CourseType\":\"" + (study == "UG" ? "Under Graduate" : "Post Graduate") + "\",";
-                                                sforcedata = sforcedata + "\"SelectCourse\":\"" + getcoursename(courseid) + "\",";
+                                                sforcedata = sforcedata + "\"SelectCourse\":\"" + HttpUtility.JavaScriptStringEncode(getcoursename(courseid)) + "\",";
                                                 sforcedata = sforcedata + "\"Stream\":\"\",";
-                                                sforcedata = sforcedata + "\"HDYKUPES\":\"" + source + "\",";
-                                                sforcedata = sforcedata + "\"SelectCoaching\":\"" + (coachinginstitute == "0" ? "" : coachinginstitute) + "\",";
-                                                sforcedata = sforcedata + "\"ModeOfApplication\":\"" + getModeOfApplicationName(applicationmade) + "\",";
-                                                sforcedata = sforcedata + "\"EnterScore\":\"" + (jeescore == "" ? "0.00" : getdecumalvalue(jeescore)) + "\",";
+                                                sforcedata = sforcedata + "\"HDYKUPES\":\"" + HttpUtility.JavaScriptStringEncode(source) + "\",";
+                                                sforcedata = sforcedata + "\"SelectCoaching\":\"" + HttpUtility.JavaScriptStringEncode(coachinginstitute == "0" ? "" : coachinginstitute) + "\",";
+                                                sforcedata = sforcedata + "\"ModeOfApplication\":\"" + HttpUtility.JavaScriptStringEncode(getModeOfApplicationName(applicationmade)) + "\",";
+                                                sforcedata = sforcedata + "\"EnterScore\":\"" + HttpUtility.JavaScriptStringEncode(jeescore == "" ? "0.00" : getdecumalvalue(jeescore)) + "\",";
                                                 sforcedata = sforcedata + "\"Status\":\"ANP- Verified\",";
-                                                sforcedata = sforcedata + "\"DataSource\":\"" + SourceSource + "\",";
-                                                sforcedata = sforcedata + "\"Source\":\"" + utm_source + "\",";
-                                                sforcedata = sforcedata + "\"SubSource\":\"" + SourceSource1 + "\",";
-                                                sforcedata = sforcedata + "\"ApplingYear\":\"" + Applying_year + "\",";
+                                                sforcedata = sforcedata + "\"DataSource\":\"" + HttpUtility.JavaScriptStringEncode(SourceSource) + "\",";
+                                                sforcedata = sforcedata + "\"Source\":\"" + HttpUtility.JavaScriptStringEncode(utm_source) + "\",";
+                                                sforcedata = sforcedata + "\"SubSource\":\"" + HttpUtility.JavaScriptStringEncode(SourceSource1) + "\",";
+                                                sforcedata = sforcedata + "\"ApplingYear\":\"" + HttpUtility.JavaScriptStringEncode(Applying_year) + "\",";
                                                 sforcedata = sforcedata + "\"ApplicationNo\":\"" + a + "\",";
-                                                sforcedata = sforcedata + "\"AgentCode\":\"" + Bcode + "\",";
-                                                sforcedata = sforcedata + "\"PrefferSpecialization\":\"" + specialization + "\",";
-                                                sforcedata = sforcedata + "\"schoolcity\":\"" + nrischoolcity + "\",";
-                                                sforcedata = sforcedata + "\"SourceMedium\":\"" + utm_medium + "\",";
-                                                sforcedata = sforcedata + "\"SourceCampaign\":\"" + utm_campaign + "\",";
-                                                sforcedata = sforcedata + "\"csid\":\"" + Convert.ToString(getprogramCSCode(id2)) + "\",";
-                                                sforcedata = sforcedata + "\"SourceTerm\":\"" + term + "\",";
-                                                sforcedata = sforcedata + "\"device\":\"" + device + "\",";
-                                                sforcedata = sforcedata + "\"creative\":\"" + creative + "\",";
-                                                sforcedata = sforcedata + "\"loc_physical_ms\":\"" + loc_physical_ms + "\",";
-                                                sforcedata = sforcedata + "\"adgroup\":\"" + adgroup + "\",";
-                                                sforcedata = sforcedata + "\"placement\":\"" + placement + "\",";
-                                                sforcedata = sforcedata + "\"target\":\"" + target + "\",";
-                                                sforcedata = sforcedata + "\"gclid\":\"" + gclid + "\",";
+                                                sforcedata = sforcedata + "\"AgentCode\":\"" + HttpUtility.JavaScriptStringEncode(Bcode) + "\",";
+                                                sforcedata = sforcedata + "\"PrefferSpecialization\":\"" + HttpUtility.JavaScriptStringEncode(specialization) + "\",";
+                                                sforcedata = sforcedata + "\"schoolcity\":\"" + HttpUtility.JavaScriptStringEncode(nrischoolcity) + "\",";
+                                                sforcedata = sforcedata + "\"SourceMedium\":\"" + HttpUtility.JavaScriptStringEncode(utm_medium) + "\",";
+                                                sforcedata = sforcedata + "\"SourceCampaign\":\"" + HttpUtility.JavaScriptStringEncode(utm_campaign) + "\",";
+                                                sforcedata = sforcedata + "\"csid\":\"" + HttpUtility.JavaScriptStringEncode(Convert.ToString(getprogramCSCode(id2))) + "\",";
+                                                sforcedata = sforcedata + "\"SourceTerm\":\"" + HttpUtility.JavaScriptStringEncode(term) + "\",";
+                                                sforcedata = sforcedata + "\"device\":\"" + HttpUtility.JavaScriptStringEncode(device) + "\",";
+                                                sforcedata = sforcedata + "\"creative\":\"" + HttpUtility.JavaScriptStringEncode(creative) + "\",";
+                                                sforcedata = sforcedata + "\"loc_physical_ms\":\"" + HttpUtility.JavaScriptStringEncode(loc_physical_ms) + "\",";
+                                                sforcedata = sforcedata + "\"adgroup\":\"" + HttpUtility.JavaScriptStringEncode(adgroup) + "\",";
+                                                sforcedata = sforcedata + "\"placement\":\"" + HttpUtility.JavaScriptStringEncode(placement) + "\",";
+                                                sforcedata = sforcedata + "\"target\":\"" + HttpUtility.JavaScriptStringEncode(target) + "\",";
+                                                sforcedata = sforcedata + "\"gclid\":\"" + HttpUtility.JavaScriptStringEncode(gclid) + "\",";
 
                                                 sforcedata = sforcedata + "\"Company\":\"OBLENIX\"";
                                                 sforcedata = sforcedata + "}}";
@@ -455,7 +455,7 @@ namespace bratalix.Controllers
                                                                     {
                                                                         JavaScriptSerializer serializer3 = new JavaScriptSerializer();
                                                                         dynamic item3 = serializer3.Deserialize<object>(sb2);
-                                                                        if (item3["id"] != null)
+                                                                        if (item3.ContainsKey("id") && item3["id"] != null)
                                                                         {
                                                                             if (!string.IsNullOrEmpty(item3["id"]))
                                                                             {
@@ -486,6 +486,7 @@ namespace bratalix.Controllers
                                                                 }
                                                                 catch (Exception ec)
                                                                 {
+                                                                    ss = ss + exc.Message;
                                                                 }
                                                             }
                                                         }
@@ -507,6 +508,7 @@ namespace bratalix.Controllers
                                                     }
                                                     catch (Exception ec)
                                                     {
+                                                        ss = ss + exc.Message;
                                                     }
                                                 }
 

@@ -66,9 +66,9 @@ namespace bratalix.Controllers
                             }
                         }
                     }
-                    gradmark = gradmark.Replace("%", "");
-                    twper = twper.Replace("%", "");
-                    pgpercentage = pgpercentage.Replace("%", "");
+                    gradmark = (gradmark ?? "").Replace("%", "");
+                    twper = (twper ?? "").Replace("%", "");
+                    pgpercentage = (pgpercentage ?? "").Replace("%", "");
                     System.Net.ServicePointManager.Expect100Continue = true;
                     System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
 
@@ -88,24 +88,24 @@ namespace bratalix.Controllers
                     string grad_percentage = pgpercentage;
 
                     string outputS2Data = "{\"data\":{";
-                    outputS2Data = outputS2Data + "\"id\":\"" + sfid + "\",";
-                    outputS2Data = outputS2Data + "\"Marksin\":\"" + tenthmarktype + "\",";
-                    outputS2Data = outputS2Data + "\"Enteryour10thmarks\":\"" + getdecumalvalue(gradmark) + "\",";
+                    outputS2Data = outputS2Data + "\"id\":\"" + HttpUtility.JavaScriptStringEncode(sfid) + "\",";
+                    outputS2Data = outputS2Data + "\"Marksin\":\"" + HttpUtility.JavaScriptStringEncode(tenthmarktype) + "\",";
+                    outputS2Data = outputS2Data + "\"Enteryour10thmarks\":\"" + HttpUtility.JavaScriptStringEncode(getdecumalvalue(gradmark)) + "\",";
 
-                    outputS2Data = outputS2Data + "\"selectyear10\":\"" + tenthyearofpassing + "\",";
-                    outputS2Data = outputS2Data + "\"appearingforexamthisacademicyear12\":\"" + twelfthappearing + "\",";
-                    outputS2Data = outputS2Data + "\"marks12\":\"" + ((twelfthappearing == "Yes") ? "0.00" : getdecumalvalue(twper)) + "\",";
-                    outputS2Data = outputS2Data + "\"selectyear12\":\"" + twyearofpassing + "\",";
-                    outputS2Data = outputS2Data + "\"PcmPcbPecentage\":\"" + ((twelfthappearing == "Yes") ? "0.00" : getdecumalvalue(twelvpcmpercentage)) + "\",";
+                    outputS2Data = outputS2Data + "\"selectyear10\":\"" + HttpUtility.JavaScriptStringEncode(tenthyearofpassing) + "\",";
+                    outputS2Data = outputS2Data + "\"appearingforexamthisacademicyear12\":\"" + HttpUtility.JavaScriptStringEncode(twelfthappearing) + "\",";
+                    outputS2Data = outputS2Data + "\"marks12\":\"" + HttpUtility.JavaScriptStringEncode((twelfthappearing == "Yes") ? "0.00" : getdecumalvalue(twper)) + "\",";
+                    outputS2Data = outputS2Data + "\"selectyear12\":\"" + HttpUtility.JavaScriptStringEncode(twyearofpassing) + "\",";
+                    outputS2Data = outputS2Data + "\"PcmPcbPecentage\":\"" + HttpUtility.JavaScriptStringEncode((twelfthappearing == "Yes") ? "0.00" : getdecumalvalue(twelvpcmpercentage)) + "\",";
 
-                    outputS2Data = outputS2Data + "\"nameofschoolcollege\":\"" + twsclclg + "\",";
+                    outputS2Data = outputS2Data + "\"nameofschoolcollege\":\"" + HttpUtility.JavaScriptStringEncode(twsclclg) + "\",";
 
                     if (level == "PG")
                     {
-                        outputS2Data = outputS2Data + "\"appearingforexamthisacademicyeargr\":\"" + grad_appearing + "\",";
+                        outputS2Data = outputS2Data + "\"appearingforexamthisacademicyeargr\":\"" + HttpUtility.JavaScriptStringEncode(grad_appearing) + "\",";
 
-                        outputS2Data = outputS2Data + "\"selectyeargraduation\":\"" + grad_passingyear + "\",";
-                        outputS2Data = outputS2Data + "\"GraduationPercentage\":\"" + ((grad_appearing == "yes") ? "0.00" : getdecumalvalue(grad_percentage)) + "\",";
+                        outputS2Data = outputS2Data + "\"selectyeargraduation\":\"" + HttpUtility.JavaScriptStringEncode(grad_passingyear) + "\",";
+                        outputS2Data = outputS2Data + "\"GraduationPercentage\":\"" + HttpUtility.JavaScriptStringEncode((grad_appearing == "yes") ? "0.00" : getdecumalvalue(grad_percentage)) + "\",";
 
                     }
                     outputS2Data = outputS2Data + "\"ApplicationNo\":\"" + Session["appno"].ToString() + "\",";
@@ -147,7 +147,7 @@ namespace bratalix.Controllers
                                     request.Headers.Add("authorization", "Bearer " + Convert.ToString(TokenJsonObject["access_token"]) + "");
                                     request.ContentType = "application/json";
                                     request.Method = "POST";
-                                    request.ContentLength = outputS2Data.Length;
+                                    request.ContentLength = System.Text.Encoding.UTF8.GetByteCount(outputS2Data);
                                     request.KeepAlive = false;
 
                                     using (var streamWriter = new StreamWriter(request.GetRequestStream()))
@@ -166,7 +166,7 @@ namespace bratalix.Controllers
                                             var jsonBundle = new JavaScriptSerializer();
                                             var jsonObject = jsonBundle.Deserialize<dynamic>(result);
 
-                                            if (jsonObject["id"] != null)
+                                            if (jsonObject.ContainsKey("id") && jsonObject["id"] != null)
                                             {
                                                 if (!string.IsNullOrEmpty(jsonObject["id"]))
                                                 {
@@ -198,7 +198,8 @@ namespace bratalix.Controllers
                                     }
                                     catch (System.Net.WebException ex)
                                     {
-                                        var errorResponse = new System.IO.StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                                        var errorResponse = ex.Response == null ? ex.Message : new System.IO.StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                                        if (ex.Response != null) ex.Response.Close();
                                         Response_StatusMessages = Response_StatusMessages + errorResponse;
                                         logger.write("//// SalesForce-S2-Request" + studName + " - " + Studmailid + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + errorResponse + " /////");
                                     }
@@ -216,7 +217,8 @@ namespace bratalix.Controllers
                     }
                     catch (System.Net.WebException ex)
                     {
-                        var errorResponse = new System.IO.StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                        var errorResponse = ex.Response == null ? ex.Message : new System.IO.StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                        if (ex.Response != null) ex.Response.Close();
                         Response_StatusMessages = Response_StatusMessages + errorResponse;
                         logger.write("//// SalesForce-S2-TokenRequest" + studName + " - " + Studmailid + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + errorResponse + " /////");
 

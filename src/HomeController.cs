@@ -24,7 +24,7 @@ namespace bratalix.Controllers
         public string getLeadIdbyPhone(string phone)
         {
             string leadId = "NA";
-            string url = "https://api-in21.leadsquared.com/v2/LeadManagement.svc/RetrieveLeadByPhoneNumber?accessKey=YOUR_ACCESS_KEY&secretKey=YOUR_SECRET_KEY&phone=" + phone;
+            string url = "https://api-in21.leadsquared.com/v2/LeadManagement.svc/RetrieveLeadByPhoneNumber?accessKey=YOUR_ACCESS_KEY&secretKey=YOUR_SECRET_KEY&phone=" + HttpUtility.UrlEncode(phone);
             ServicePointManager.Expect100Continue = true;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             try
@@ -68,7 +68,7 @@ namespace bratalix.Controllers
 
             string leadId = "NA";
 
-            string url = "https://api-in21.leadsquared.com/v2/LeadManagement.svc/Leads.GetByEmailaddress?accessKey=YOUR_ACCESS_KEY&secretKey=YOUR_SECRET_KEY&emailaddress="+emailid;
+            string url = "https://api-in21.leadsquared.com/v2/LeadManagement.svc/Leads.GetByEmailaddress?accessKey=YOUR_ACCESS_KEY&secretKey=YOUR_SECRET_KEY&emailaddress="+HttpUtility.UrlEncode(emailid);
             ServicePointManager.Expect100Continue = true;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             try
@@ -151,7 +151,6 @@ namespace bratalix.Controllers
             return View();
         }
 
-        public static string orderId;
         string Nationality = "";
 
         private int generateappno(string student_id, string courseid, string Applying_year)

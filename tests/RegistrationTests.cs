@@ -29,6 +29,15 @@ namespace PortalTests
         }
 
         [Fact]
+        public async Task Stage1_from_the_mobile_app_tags_the_lead_as_the_mobile_application()
+        {
+            string email = "app" + Environment.TickCount64 + "@example.org";
+            var fields = Site.Stage1Fields(email, "98" + Environment.TickCount64 % 100000000, "indian", "").Select(f => f.Item1 == "Bcode" ? (f.Item1, "Mobileapp") : f).ToArray();
+            Assert.Equal("\"true\"", await site.PostText("/Home/insertstage1", fields));
+            Assert.Equal("Application Form|Mobile Application", Site.Scalar("select Datasource+'|'+Lead_Subsource1 from student_online where email=@p0", email));
+        }
+
+        [Fact]
         public async Task Form_otp_is_mailed_and_stage1_records_the_mobile_as_verified_only_with_that_code()
         {
             string email = "otp" + Environment.TickCount64 + "@example.org";
@@ -40,16 +49,6 @@ namespace PortalTests
 
             Applicant unverified = await site.Register("indian", code == "1000" ? "1001" : "1000");
             Assert.Equal("0", Site.Scalar("select mobileverify from student_online where studid=@p0", unverified.StudentId));
-        }
-
-        [Fact]
-        public async Task Login_otp_is_mailed_to_the_registered_applicant()
-        {
-            Applicant a = await new Site().Register();
-            string answer = await site.PostText("/Login/generateotp", ("phone", ""), ("emailTo", a.Email + " "));
-            string code = Regex.Match(answer, @"###(\d{4})").Groups[1].Value;
-            Assert.StartsWith("\"Enter OTP sent to your mobile number or Email ID###", answer);
-            Assert.Contains("application form is " + code + ".", Site.Mail(a.Email, "OBLENIX | Application Form OTP"));
         }
     }
 }

@@ -37,7 +37,7 @@ namespace PortalTests
             Assert.Contains("Step 1 of 4: registration", await new Site().Get("/apply"));
             Assert.Contains("Step 2 of 4: application fee", await site.Get(resume));
             Assert.Equal("\"true\"", await site.PostText("/Home/insertstage2", StageTests.AcademicFields()));
-            string page = await new Site().Get(resume);
+            string page = await site.Get(resume);
             Assert.Contains("Step 4 of 4: address and photo", page);
             Assert.Contains("value=\"" + a.StudentId + "\"", page);
         }

@@ -11,7 +11,7 @@ namespace PortalTests
         {
             string html = await site.Get("/Home/bindyear?type=no");
             Assert.Equal(18, Site.Count(html, "<option"));
-            Assert.Contains(">" + (DateTime.Now.Year - 1) + "<", html);
+            Assert.Contains("<option Value='" + (DateTime.Now.Year - 1) + "' >" + (DateTime.Now.Year - 1) + "</option>", html);
             Assert.Contains("<option Value='2023' selected >2023</option>", await site.Get("/Home/bindyear?type=yes"));
         }
 
