@@ -350,6 +350,7 @@ namespace bratalix.Controllers
                                                 catch (WebException wex)
                                                 {
                                                     var send_req = wex.Response == null ? wex.Message : new StreamReader(wex.Response.GetResponseStream()).ReadToEnd();
+                                                    if (wex.Response != null) wex.Response.Close();
                                                     fpsfResult += send_req;
                                                     logger.write("//// SalesForce-S3-Paytm-Request" + firstName + " - " + emailId + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + send_req + " /////");
                                                 }
@@ -366,6 +367,7 @@ namespace bratalix.Controllers
                                 catch (WebException wex)
                                 {
                                     var send_req = wex.Response == null ? wex.Message : new StreamReader(wex.Response.GetResponseStream()).ReadToEnd();
+                                    if (wex.Response != null) wex.Response.Close();
                                     fpsfResult += send_req;
                                     logger.write("//// SalesForce-S3-Paytm-TokenRequest" + firstName + " - " + Convert.ToString(Session["email"]) + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + send_req + " /////");
 
