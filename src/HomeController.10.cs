@@ -323,8 +323,7 @@ namespace bratalix.Controllers
                                                                 }
                                                                 catch (WebException ex)
                                                                 {
-                                                                    var defResponse = ex.Response == null ? ex.Message : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
-                                                                    if (ex.Response != null) ex.Response.Close();
+                                                                    var defResponse = ReadErrorResponse(ex);
                                                                     st2 += defResponse;
                                                                     logger.write("//// SalesForce-S3-Paytm-Request" + userName + " - " + aemail + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + defResponse + " /////");
                                                                 }
@@ -339,8 +338,7 @@ namespace bratalix.Controllers
                                                 }
                                                 catch (WebException ex)
                                                 {
-                                                    var defResponse1 = ex.Response == null ? ex.Message : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
-                                                    if (ex.Response != null) ex.Response.Close();
+                                                    var defResponse1 = ReadErrorResponse(ex);
                                                     st2 += defResponse1;
                                                     logger.write("//// SalesForce-S3-Paytm-TokenRequest" + userName + " - " + Convert.ToString(Session["email"]) + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + defResponse1 + " /////");
                                                 }

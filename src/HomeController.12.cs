@@ -274,8 +274,7 @@ namespace bratalix.Controllers
                                             }
                                             catch (WebException ex)
                                             {
-                                                string responseFromServer = ex.Response == null ? ex.Message : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
-                                                if (ex.Response != null) ex.Response.Close();
+                                                string responseFromServer = ReadErrorResponse(ex);
                                                 ErrorDescription += responseFromServer;
                                                 logger.write("//// SalesForce-S3-PayU-Request" + Param2 + " - " + to_dt + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + responseFromServer + " /////");
                                             }
@@ -289,8 +288,7 @@ namespace bratalix.Controllers
                             }
                             catch (WebException ex)
                             {
-                                string responseFromServer = ex.Response == null ? ex.Message : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
-                                if (ex.Response != null) ex.Response.Close();
+                                string responseFromServer = ReadErrorResponse(ex);
                                 ErrorDescription += responseFromServer;
                                 logger.write("//// SalesForce-S3-PayU-TokenRequest" + Param2 + " - " + to_dt + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + responseFromServer + " /////");
                             }

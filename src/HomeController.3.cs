@@ -244,8 +244,7 @@ namespace bratalix.Controllers
                                     catch (WebException e)
                                     {
                                         string responseText7;
-                                        responseText7 = e.Response == null ? e.Message : new StreamReader(e.Response.GetResponseStream()).ReadToEnd();
-                                        if (e.Response != null) e.Response.Close();
+                                        responseText7 = ReadErrorResponse(e);
                                         str4 = str4 + responseText7;
 
                                         logger.write("//// SalesForce-S4-Request" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + responseText7 + " /////");
@@ -263,8 +262,7 @@ namespace bratalix.Controllers
                     catch (WebException e)
                     {
                         string responseText6;
-                        responseText6 = e.Response == null ? e.Message : new StreamReader(e.Response.GetResponseStream()).ReadToEnd();
-                        if (e.Response != null) e.Response.Close();
+                        responseText6 = ReadErrorResponse(e);
                         str4 = str4 + responseText6;
 
                         logger.write("//// SalesForce-S4-TokenRequest" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + responseText6 + " /////");

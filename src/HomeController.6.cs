@@ -198,8 +198,7 @@ namespace bratalix.Controllers
                                     }
                                     catch (System.Net.WebException ex)
                                     {
-                                        var errorResponse = ex.Response == null ? ex.Message : new System.IO.StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
-                                        if (ex.Response != null) ex.Response.Close();
+                                        var errorResponse = ReadErrorResponse(ex);
                                         Response_StatusMessages = Response_StatusMessages + errorResponse;
                                         logger.write("//// SalesForce-S2-Request" + studName + " - " + Studmailid + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + errorResponse + " /////");
                                     }
@@ -217,8 +216,7 @@ namespace bratalix.Controllers
                     }
                     catch (System.Net.WebException ex)
                     {
-                        var errorResponse = ex.Response == null ? ex.Message : new System.IO.StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
-                        if (ex.Response != null) ex.Response.Close();
+                        var errorResponse = ReadErrorResponse(ex);
                         Response_StatusMessages = Response_StatusMessages + errorResponse;
                         logger.write("//// SalesForce-S2-TokenRequest" + studName + " - " + Studmailid + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + errorResponse + " /////");
 

@@ -349,8 +349,7 @@ namespace bratalix.Controllers
 
                                                 catch (WebException wex)
                                                 {
-                                                    var send_req = wex.Response == null ? wex.Message : new StreamReader(wex.Response.GetResponseStream()).ReadToEnd();
-                                                    if (wex.Response != null) wex.Response.Close();
+                                                    var send_req = ReadErrorResponse(wex);
                                                     fpsfResult += send_req;
                                                     logger.write("//// SalesForce-S3-Paytm-Request" + firstName + " - " + emailId + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + send_req + " /////");
                                                 }
@@ -366,8 +365,7 @@ namespace bratalix.Controllers
                                 }
                                 catch (WebException wex)
                                 {
-                                    var send_req = wex.Response == null ? wex.Message : new StreamReader(wex.Response.GetResponseStream()).ReadToEnd();
-                                    if (wex.Response != null) wex.Response.Close();
+                                    var send_req = ReadErrorResponse(wex);
                                     fpsfResult += send_req;
                                     logger.write("//// SalesForce-S3-Paytm-TokenRequest" + firstName + " - " + Convert.ToString(Session["email"]) + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + send_req + " /////");
 

@@ -204,6 +204,20 @@ namespace bratalix.Controllers
             return PreparePOSTForm(url, fields);
         }
 
+        // The body of a failed request's answer, or the error's message where no answer came; the answer is closed.
+        private static string ReadErrorResponse(WebException ex)
+        {
+            if (ex.Response == null)
+            {
+                return ex.Message;
+            }
+            using (WebResponse response = ex.Response)
+            using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
         private string mail_common(string fromname, string fromaddress, string body, string email, string subject, string cc) { return new LoginController().mail_common(fromname, fromaddress, body, email, subject, cc); }
 
         private string sms_common(string msg, string mobile) { return new LoginController().sms_common(msg, mobile); }
