@@ -13,16 +13,11 @@ namespace bratalix.Controllers
     public partial class HomeController : Controller
     {
 
-        private static string EscapeSqlLiteral(string value)
-        {
-            return value == null ? null : value.Replace("'", "''");
-        }
-
         #region checkpaymentamount
         public int checkpaymentamount(string currency)
         {
             int amount = 0;
-            string sql = "select amount from tb_application_fee_master where currency='" + EscapeSqlLiteral(currency) + "'";
+            string sql = "select amount from tb_application_fee_master where currency='" + EscapeSql(currency) + "'";
             DataSet ds2 = dbu.executeQuery(sql);
 
             if (ds2 != null && ds2.Tables[0].Rows.Count > 0)
@@ -42,11 +37,11 @@ namespace bratalix.Controllers
 
             }
             string student_id = cr.DecryptForQueryString(vL);
-            string sql = "select * from student_online where studid = '" + EscapeSqlLiteral(student_id) + "'";
+            string sql = "select * from student_online where studid = '" + EscapeSql(student_id) + "'";
             DataSet ds = dbu.executeQuery(sql);
             if (ds != null && ds.Tables[0].Rows.Count > 0)
             {
-                string sql2 = "update student_online set emailverify = 1  where studid = '" + EscapeSqlLiteral(student_id) + "'";
+                string sql2 = "update student_online set emailverify = 1  where studid = '" + EscapeSql(student_id) + "'";
                 DataSet ds1 = dbu.executeQuery(sql2);
 
             }
@@ -83,7 +78,7 @@ namespace bratalix.Controllers
                                 "                                s.Cstate as sfb_state,s.Ccity as sfb_city,s.address_current2 as nricity,s.ccountry as country,\r\n" +
                                 "                                s.appno,s.fname,s.lname,s.mname,sp.complete_stage,s.email,s.mobile,s.courseid,s.Nationality,\r\n" +
                                 "                                s.studid,s.examcat,s.appcat,s.feepayment,s.amount,s.paymentdate,s.crmleadguid,s.gender,nrischoolcity ,schoolname,schoolcountry,otherschoolcountry,s.Applying_year\r\n" +
-                                "                                from tb_student_application_support sp join student_online s on sp.student_id=s.studid left join STBL_STATE sm on  sm.stid=s.Cstate left join STBL_CITY cm  on cm.city_id=s.Ccity where s.studid='" + EscapeSqlLiteral(cr.DecryptForQueryString(student_id)) + "'";
+                                "                                from tb_student_application_support sp join student_online s on sp.student_id=s.studid left join STBL_STATE sm on  sm.stid=s.Cstate left join STBL_CITY cm  on cm.city_id=s.Ccity where s.studid='" + EscapeSql(cr.DecryptForQueryString(student_id)) + "'";
 
                     DataSet ds1 = dbu.executeQuery(sql);
                     if (ds1 != null && ds1.Tables[0].Rows.Count > 0)

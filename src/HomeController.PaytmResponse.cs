@@ -176,7 +176,7 @@ namespace bratalix.Controllers
             //Payment_Link_paytm Log
             try
             {
-                string insertPayment = "insert into tb_student_application_Payment_List(feepayment,paymentdate,amount,orderInfo,\r\n                                                transactionNo,vpcmessage,Payment_mode,response,ORDERID)\r\n                                                values('1',getdate(),'" + EscapeSqlLiteral(Request.Form["TXNAMOUNT"].ToString()) + "','" + EscapeSqlLiteral(Request.Form["MERC_UNQ_REF"].ToString()) + "','" + EscapeSqlLiteral(TXNID) + "','" + EscapeSqlLiteral(STATUS) + "','Pay with Paytm','" + EscapeSqlLiteral(ResponseJasonData) + "','" + EscapeSqlLiteral(Request.Form["ORDERID"].ToString()) + "')";
+                string insertPayment = "insert into tb_student_application_Payment_List(feepayment,paymentdate,amount,orderInfo,\r\n                                                transactionNo,vpcmessage,Payment_mode,response,ORDERID)\r\n                                                values('1',getdate(),'" + EscapeSql(Request.Form["TXNAMOUNT"].ToString()) + "','" + EscapeSql(Request.Form["MERC_UNQ_REF"].ToString()) + "','" + EscapeSql(TXNID) + "','" + EscapeSql(STATUS) + "','Pay with Paytm','" + EscapeSql(ResponseJasonData) + "','" + EscapeSql(Request.Form["ORDERID"].ToString()) + "')";
                 DataSet ds = dbu.executeQuery(insertPayment);
 
                 loggerpgpt.write("Response Json :" + insertPayment);
@@ -185,7 +185,7 @@ namespace bratalix.Controllers
                 if (checksumValid && STATUS == "TXN_SUCCESS")
                 {
                     String appno = ORDERIDR.Remove(ORDERIDR.Length - 4);
-                    string query = "select top 1 * from student_online where appno = '" + EscapeSqlLiteral(appno) + "'";
+                    string query = "select top 1 * from student_online where appno = '" + EscapeSql(appno) + "'";
                     DataSet dsFullRecord = dbu.executeQuery(query);
 
                     if (dsFullRecord != null)
@@ -193,7 +193,7 @@ namespace bratalix.Controllers
                         Session["student_id"] = Convert.ToInt32(dsFullRecord.Tables[0].Rows[0]["studid"]);
                         Session["appno"] = Convert.ToInt32(dsFullRecord.Tables[0].Rows[0]["appno"]);
                     }
-                    string updatePayment = "update student_online set amount='" + EscapeSqlLiteral(Request.Form["TXNAMOUNT"].ToString()) + "', feepayment='1',paymentdate=getdate(),orderInfo='" + EscapeSqlLiteral(ORDERIDR) + "',transactionNo='" + EscapeSqlLiteral(TXNID) + "',vpcmessage='" + EscapeSqlLiteral(STATUS) + "',Payment_mode='Pay with Paytm',paymentsubmode='" + EscapeSqlLiteral(PAYMENTMODE) + "' where studid='" + Convert.ToInt32(Session["student_id"]) + "'";
+                    string updatePayment = "update student_online set amount='" + EscapeSql(Request.Form["TXNAMOUNT"].ToString()) + "', feepayment='1',paymentdate=getdate(),orderInfo='" + EscapeSql(ORDERIDR) + "',transactionNo='" + EscapeSql(TXNID) + "',vpcmessage='" + EscapeSql(STATUS) + "',Payment_mode='Pay with Paytm',paymentsubmode='" + EscapeSql(PAYMENTMODE) + "' where studid='" + Convert.ToInt32(Session["student_id"]) + "'";
                     DataSet updatePaymentRecord = dbu.executeQuery(updatePayment);
                     string updateStaus = "update tb_student_application_support set complete_stage='2' where student_id='" + Convert.ToInt32(Session["student_id"]) + "'";
                     DataSet updateStatusData = dbu.executeQuery(updateStaus);
@@ -210,14 +210,14 @@ namespace bratalix.Controllers
                 if (checksumValid && STATUS == "TXN_SUCCESS")
                 {
                     String appno = ORDERIDR.Remove(ORDERIDR.Length - 4);
-                    string query = "select top 1 * from student_online where appno = '" + EscapeSqlLiteral(appno) + "'";
+                    string query = "select top 1 * from student_online where appno = '" + EscapeSql(appno) + "'";
                     DataSet dsFullRecord = dbu.executeQuery(query);
                     if (dsFullRecord != null)
                     {
                         Session["student_id"] = Convert.ToInt32(dsFullRecord.Tables[0].Rows[0]["studid"]);
                         Session["appno"] = Convert.ToInt32(dsFullRecord.Tables[0].Rows[0]["appno"]);
                     }
-                    string updatePayment = "update student_online set amount='" + EscapeSqlLiteral(Request.Form["TXNAMOUNT"].ToString()) + "', feepayment='1',paymentdate=getdate(),orderInfo='" + EscapeSqlLiteral(Convert.ToString(Session["appno"])) + "',transactionNo='" + EscapeSqlLiteral(TXNID) + "',vpcmessage='" + EscapeSqlLiteral(STATUS) + "',Payment_mode='Pay with Paytm',paymentsubmode='" + EscapeSqlLiteral(PAYMENTMODE) + "' where studid='" + Convert.ToInt32(Session["student_id"]) + "'";
+                    string updatePayment = "update student_online set amount='" + EscapeSql(Request.Form["TXNAMOUNT"].ToString()) + "', feepayment='1',paymentdate=getdate(),orderInfo='" + EscapeSql(Convert.ToString(Session["appno"])) + "',transactionNo='" + EscapeSql(TXNID) + "',vpcmessage='" + EscapeSql(STATUS) + "',Payment_mode='Pay with Paytm',paymentsubmode='" + EscapeSql(PAYMENTMODE) + "' where studid='" + Convert.ToInt32(Session["student_id"]) + "'";
                     DataSet updatePaymentRecord = dbu.executeQuery(updatePayment);
                     if (updatePaymentRecord != null)
                     {

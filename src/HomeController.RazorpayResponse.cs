@@ -57,7 +57,7 @@ namespace bratalix.Controllers
                             String FailedGatewayName = Session["appno"].ToString();
 
                             String query3 = @"insert into tb_student_application_Payment_List(feepayment,paymentdate,amount,orderInfo,transactionNo,vpcmessage,Payment_mode,response,ORDERID)
-                                                values('1',getdate(),'" + Session["amount"] + "','" + FailedGatewayName + "','" + (razorpay_payment_id ?? "").Replace("'", "''") + "','" + text1 + @"','Pay with RazorPay','','" + (Request.QueryString["razorpay_order_id"] ?? "").Replace("'", "''") + @"')";
+                                                values('1',getdate(),'" + Session["amount"] + "','" + FailedGatewayName + "','" + EscapeSql(razorpay_payment_id) + "','" + text1 + @"','Pay with RazorPay','','" + EscapeSql(Request.QueryString["razorpay_order_id"]) + @"')";
                             DataSet dst3 = dbu.executeQuery(query3);
                             loggerpgpt.write("Response Json :" + query3);
                              return RedirectToAction("Apply", new
@@ -395,7 +395,7 @@ namespace bratalix.Controllers
 
                     String query3 = @"insert into tb_student_application_Payment_List(feepayment,paymentdate,amount,orderInfo,
                                                 transactionNo,vpcmessage,Payment_mode,response,ORDERID)
-                                                values('1',getdate(),'" + Session["amount"] + "','" + GatewayName + "','" + (razorpay_payment_id ?? "").Replace("'", "''") + "','" + text1 + @"','Pay with RazorPay','','"+ (Request.QueryString["razorpay_order_id"] ?? "").Replace("'", "''") + @"')";
+                                                values('1',getdate(),'" + Session["amount"] + "','" + GatewayName + "','" + EscapeSql(razorpay_payment_id) + "','" + text1 + @"','Pay with RazorPay','','"+ EscapeSql(Request.QueryString["razorpay_order_id"]) + @"')";
                     DataSet dst3 = dbu.executeQuery(query3);
                     loggerpgpt.write("Response Json :" + query3);
                     return RedirectToAction("Apply", new

@@ -45,15 +45,10 @@ namespace bratalix.Controllers
         private static string SalesForceLeadStep3 = System.Configuration.ConfigurationManager.AppSettings["SalesForceLeadStep3"].ToString();
         private static string SalesForceLeadStep4 = System.Configuration.ConfigurationManager.AppSettings["SalesForceLeadStep4"].ToString();
 
-        private static string EscapeSqlValue(string value)
-        {
-            return value == null ? null : value.Replace("'", "''");
-        }
-
         public decimal checkpaymentamountByCurrency(string currency)
         {
             decimal app_fee_master_Amount = 0;
-            string sqlquery = "select amount,AmountCurrencyWise,DATEDIFF(hh,CurrencyUpdateDate,getdate())Diff_hours from tb_application_fee_master where currency='" + EscapeSqlValue(currency) + "'";
+            string sqlquery = "select amount,AmountCurrencyWise,DATEDIFF(hh,CurrencyUpdateDate,getdate())Diff_hours from tb_application_fee_master where currency='" + EscapeSql(currency) + "'";
             DataSet dscurr = dbu.executeQuery(sqlquery);
             if (dscurr != null && dscurr.Tables[0].Rows.Count > 0)
             {
@@ -90,7 +85,7 @@ namespace bratalix.Controllers
                                         decimal amt_curr_wise = Convert.ToInt32(dscurr.Tables[0].Rows[0]["amount"].ToString()) * Convert.ToDecimal(Convert.ToString(inr_rate));
                                         app_fee_master_Amount = Math.Round(amt_curr_wise, 2);
                                         string strquery = "";
-                                        strquery = "update tb_application_fee_master set AmountCurrencyWise=" + app_fee_master_Amount + ",CurrencyUpdateDate=getdate() where currency='" + EscapeSqlValue(currency) + "' ";
+                                        strquery = "update tb_application_fee_master set AmountCurrencyWise=" + app_fee_master_Amount + ",CurrencyUpdateDate=getdate() where currency='" + EscapeSql(currency) + "' ";
                                         DataSet dsquery = dbu.executeQuery(strquery);
                                     }
                                 }
@@ -132,7 +127,7 @@ namespace bratalix.Controllers
         public int getSalesForceException(string student_id)
         {
             int ret = 0;
-            string sqlquery = "select count(*) EXPStatus from student_online where studid='" + EscapeSqlValue(student_id) + "'  and (isnull(SF_Status1,'')<>'' or isnull(SF_Status2,'')<>'' or isnull(SF_Status3,'')<>'' or isnull(SF_Status4,'')<>'') ";
+            string sqlquery = "select count(*) EXPStatus from student_online where studid='" + EscapeSql(student_id) + "'  and (isnull(SF_Status1,'')<>'' or isnull(SF_Status2,'')<>'' or isnull(SF_Status3,'')<>'' or isnull(SF_Status4,'')<>'') ";
             DataSet dscurr = dbu.executeQuery(sqlquery);
             try
             {

@@ -111,7 +111,7 @@ namespace bratalix.Controllers
         {
 
             int app_no = 0;
-            string QuerySelect = "select appno from student_online where studid='" + (student_id ?? "").Replace("'", "''") + "' ";
+            string QuerySelect = "select appno from student_online where studid='" + EscapeSql(student_id) + "' ";
             DataSet dsdwld = dbu.executeQuery(QuerySelect);
 
             if (dsdwld != null && dsdwld.Tables[0].Rows.Count > 0)
@@ -130,7 +130,7 @@ namespace bratalix.Controllers
         {
 
             string student_name = "";
-            string QuerySelect = "select fname from student_online where studid='" + (student_id ?? "").Replace("'", "''") + "' ";
+            string QuerySelect = "select fname from student_online where studid='" + EscapeSql(student_id) + "' ";
             DataSet dsdwld = dbu.executeQuery(QuerySelect);
 
             if (dsdwld != null && dsdwld.Tables[0].Rows.Count > 0)
