@@ -33,19 +33,19 @@ namespace bratalix.Controllers
         [HttpPost]
         public ActionResult insertstage1(string firstname, string middlename, string lastname, string dob, string email, string phone, string study, string course, string source, string coachinginstitute, string othercoachingcentre, string courseid, string typeofnation, string country, string state, string indiancity, string nricity, string otp, string applicationmade, string jeescore, string crmleadguid, string crminsertflag, string utm_source, string utm_medium, string utm_campaign, string Bcode, string ProspectID, string typeofgender, string Mcode, string Applying_year, string nrischoolcity, string cid, string schoolcountry, string otherschoolcountry, string schoolname, string term , string device , string creative , string loc_physical_ms , string adgroup , string placement , string target , string gclid )
         {
-            string id1 = "";
+            string coaching = "";
             if (coachinginstitute != "0")
             {
-                id1 = coachinginstitute;
+                coaching = coachinginstitute;
             }
-            string x = "init";
-            string id11 = "", id2 = "", id3 = "";
+            string result = "init";
+            string program1 = "", program2 = "", program3 = "";
             try
             {
                 
                 if (string.IsNullOrEmpty(firstname) || string.IsNullOrEmpty(lastname) || string.IsNullOrEmpty(dob) || string.IsNullOrEmpty(email) || string.IsNullOrEmpty(phone) || string.IsNullOrEmpty(course) || string.IsNullOrEmpty(study) || string.IsNullOrEmpty(country) || string.IsNullOrEmpty(source) || string.IsNullOrEmpty(cid))
                 {
-                    x = "false";
+                    result = "false";
                 }
                 else
                 {
@@ -55,25 +55,25 @@ namespace bratalix.Controllers
                     DataSet dsAssignsm1 = dbu.executeQuery(q3);
                     if (dsAssignsm1 != null && dsAssignsm1.Tables.Count > 0)
                     {
-                        var id = Convert.ToInt32(dsAssignsm1.Tables[0].Rows[0]["id"].ToString());
+                        var lastStudentId = Convert.ToInt32(dsAssignsm1.Tables[0].Rows[0]["id"].ToString());
                         var specialization = "";
                         string[] cidindividual = cid.Split(',');
                         switch (cidindividual.Length.ToString())
                         {
                             case "1":
-                                id2 = cidindividual[0].ToString();
-                                specialization = getprogramname(id2);
+                                program1 = cidindividual[0].ToString();
+                                specialization = getprogramname(program1);
                                 break;
                             case "2":
-                                id2 = cidindividual[0].ToString();
-                                id3 = cidindividual[1].ToString();
-                                specialization = getprogramname(id2) + "; " + getprogramname(id3);
+                                program1 = cidindividual[0].ToString();
+                                program2 = cidindividual[1].ToString();
+                                specialization = getprogramname(program1) + "; " + getprogramname(program2);
                                 break;
                             case "3":
-                                id2 = cidindividual[0].ToString();
-                                id3 = cidindividual[1].ToString();
-                                id11 = cidindividual[2].ToString();
-                                specialization = getprogramname(id2) + "; " + getprogramname(id3) + "; " + getprogramname(id11);
+                                program1 = cidindividual[0].ToString();
+                                program2 = cidindividual[1].ToString();
+                                program3 = cidindividual[2].ToString();
+                                specialization = getprogramname(program1) + "; " + getprogramname(program2) + "; " + getprogramname(program3);
                                 break;                            
                             default:
                                 break;
@@ -113,174 +113,174 @@ namespace bratalix.Controllers
                         {
                             Bcodes = cr.DecryptForQueryString(Bcodes);
                         }
-                        string SFLogintoken = "https://api-in21.leadsquared.com/v2/LeadManagement.svc/Lead.Capture?accessKey=YOUR_ACCESS_KEY&secretKey=YOUR_SECRET_KEY";
+                        string leadCaptureUrl = "https://api-in21.leadsquared.com/v2/LeadManagement.svc/Lead.Capture?accessKey=YOUR_ACCESS_KEY&secretKey=YOUR_SECRET_KEY";
 
                         System.Net.ServicePointManager.Expect100Continue = true;
                         System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
 
                         var results = "";
-                        var request1 = (HttpWebRequest)WebRequest.Create(SFLogintoken);
+                        var request1 = (HttpWebRequest)WebRequest.Create(leadCaptureUrl);
                         request1.ContentType = "application/json";
                         request1.Method = "POST";
 
-                                string SourceSource = "Online Leads";
-                                string SourceSource1 = "Online Leads";
+                                string dataSource = "Online Leads";
+                                string subSource = "Online Leads";
                                 if (utm_source != "" && utm_source != null)
                                 {
                                     switch (utm_source)
                                     {
                                         case "bing_d":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "bing_s":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "quinstreet":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "adwords_d":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "adwords_s":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "affiliate":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "Careers360":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "Collegedunia.com":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "collegeduniya":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "fb_ctw":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "facebook":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "organic":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "SMS":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "twigz":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "GetMyUni":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "Shiksha":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "microsite-admission":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "website":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "pop-up-leads":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "microsite-programs":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "Organic Search":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "Referral Sites":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "Direct Traffic":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "Social Media":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "Pay per Click Ads":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "Education/Other Websites";
+                                            dataSource = "Online Leads";
+                                            subSource = "Education/Other Websites";
                                             break;
                                         case "Careers3601":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "PP";
+                                            dataSource = "Online Leads";
+                                            subSource = "PP";
                                             break;
                                         case "collegeduniyaCPA":
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "PP";
+                                            dataSource = "Online Leads";
+                                            subSource = "PP";
                                             break;
                                         default:
-                                            SourceSource = "Online Leads";
-                                            SourceSource1 = "unknown";
+                                            dataSource = "Online Leads";
+                                            subSource = "unknown";
                                             break;
                                     }
 
                                 }
                                 else
                                 {
-                                    SourceSource = "Application Form";
-                                    SourceSource1 = "Online Leads";
+                                    dataSource = "Application Form";
+                                    subSource = "Online Leads";
 
                                     if (source.ToLower().Equals("coaching centre"))
                                     {
                                         if (coachinginstitute.ToLower() == "others")
                                         {
-                                            SourceSource1 = othercoachingcentre;
+                                            subSource = othercoachingcentre;
                                         }
                                         else
                                         {
-                                            SourceSource1 = coachinginstitute;
+                                            subSource = coachinginstitute;
                                         }
                                     }
                                     else
                                     {
-                                        SourceSource1 = source;
+                                        subSource = source;
                                     }
                                 }
                                 if(Bcode != "" && Bcode != null && Bcode != "Mobileapp")
                                 {
-                                    SourceSource = "Bookseller";
-                                    SourceSource1 = Bcodes;
+                                    dataSource = "Bookseller";
+                                    subSource = Bcodes;
                                     utm_source = "Bookseller";
                                 }
                                 else if(Bcode == "Mobileapp")
                                 {
-                                    SourceSource = "Application Form";
-                                    SourceSource1 = "Mobile Application";
+                                    dataSource = "Application Form";
+                                    subSource = "Mobile Application";
                                 }
-                                var ss = "";
-                                var id12 = 0;
-                                var spid = "";
-                                var id1new = id + 1;
+                                var sfStatus = "";
+                                var SF_Flag = 0;
+                                var salesForceId = "";
+                                var newStudentId = lastStudentId + 1;
 
 
                                 var dobDate = DateTime.ParseExact(dob, "yyyy-mm-dd", null);
@@ -291,10 +291,10 @@ namespace bratalix.Controllers
 
                                 //        ****sql insert ****///
                                 
-                                string q1 = "insert into student_online(studid,fname,mname,lname,dob,email,mobile,level,\r\n                                        enquirysourse,coaching,othercoaching,trdate,facebookuser,UpdatedStatus,crminsertflag,\r\n                                        crmleadguid,isopportunitycreated,adminlock,contactflag,nationality,ccountry,cstate,Ccity,\r\n                                        address_current2,courseid,appcat,examcat,score,ip,fillstatus,utm_source,utm_medium,\r\n                                        utm_campaign,Applying_year,appstatus,addeddate,feepayment,bookseller_code,SalesForceID,gender,SF_Status1,SF_Flag,Datasource,Lead_Subsource1,nricity,applicationmade,marketing_code\r\n                                                    ,nrischoolcity,program1,program2,program3,schoolname,schoolcountry,otherschoolcountry\r\n                                                    , term\u00A0, device, creative\u00A0, loc_physical_ms, adgroup, placement\u00A0, target, gclid\r\n                                                    )\r\n                                        values('" + id1new + "','" + u.CleanQueryString(firstname) + "','" + u.CleanQueryString(middlename) + "','" + u.CleanQueryString(lastname) + "','" + dob + "','" + u.CleanQueryString(email) + "','" + u.CleanQueryString(phone) + "','" + u.CleanQueryString(study) + "','" + u.CleanQueryString(source) + "','" + u.CleanQueryString(id1) + "','" + u.CleanQueryString(othercoachingcentre) + "',getdate(),0,0,'" +
+                                string q1 = "insert into student_online(studid,fname,mname,lname,dob,email,mobile,level,\r\n                                        enquirysourse,coaching,othercoaching,trdate,facebookuser,UpdatedStatus,crminsertflag,\r\n                                        crmleadguid,isopportunitycreated,adminlock,contactflag,nationality,ccountry,cstate,Ccity,\r\n                                        address_current2,courseid,appcat,examcat,score,ip,fillstatus,utm_source,utm_medium,\r\n                                        utm_campaign,Applying_year,appstatus,addeddate,feepayment,bookseller_code,SalesForceID,gender,SF_Status1,SF_Flag,Datasource,Lead_Subsource1,nricity,applicationmade,marketing_code\r\n                                                    ,nrischoolcity,program1,program2,program3,schoolname,schoolcountry,otherschoolcountry\r\n                                                    , term\u00A0, device, creative\u00A0, loc_physical_ms, adgroup, placement\u00A0, target, gclid\r\n                                                    )\r\n                                        values('" + newStudentId + "','" + u.CleanQueryString(firstname) + "','" + u.CleanQueryString(middlename) + "','" + u.CleanQueryString(lastname) + "','" + dob + "','" + u.CleanQueryString(email) + "','" + u.CleanQueryString(phone) + "','" + u.CleanQueryString(study) + "','" + u.CleanQueryString(source) + "','" + u.CleanQueryString(coaching) + "','" + u.CleanQueryString(othercoachingcentre) + "',getdate(),0,0,'" +
                                         crminsertflag + "','" + u.CleanQueryString(crmleadguid) + "',0,0,0,'" + u.CleanQueryString(typeofnation) + "','" + u.CleanQueryString(country) + "','" +
                                         u.CleanQueryString(state) + "','" + u.CleanQueryString(indiancity) + "','" + u.CleanQueryString(nricity) + "','" + u.CleanQueryString(courseid) + "','" + u.CleanQueryString(admissiontype1) + "','" + u.CleanQueryString(applicationmade1) + "','" + u.CleanQueryString(jeescore) + "','" + ip + "','Incomplete','" + u.CleanQueryString(utm_source) + "','" + u.CleanQueryString(utm_medium) + "',"
-                                        + "'" + u.CleanQueryString(utm_campaign) + "','" + u.CleanQueryString(Applying_year) + "','In Process',getdate(),'0','" + u.CleanQueryString(Bcodes) + "','" + spid + "','" + u.CleanQueryString(typeofgender) + "','" + u.CleanQueryString(ss) + "'," + id12 + ",'" + SourceSource + "','" + u.CleanQueryString(SourceSource1) + "','" + u.CleanQueryString(nricity) + "','" + u.CleanQueryString(applicationmade) + "','" + u.CleanQueryString(Mcode) + "','" + u.CleanQueryString(nrischoolcity) + "','" + u.CleanQueryString(id2) + "','" + u.CleanQueryString(id3) + "','" + u.CleanQueryString(id11) + "','" + u.CleanQueryString(schoolname) + "','" + u.CleanQueryString(schoolcountry) + "','" + u.CleanQueryString(otherschoolcountry) + "','" + u.CleanQueryString(term) + "','" + u.CleanQueryString(device) + "','" + u.CleanQueryString(creative) + "','" + u.CleanQueryString(loc_physical_ms) + "','" + u.CleanQueryString(adgroup) + "','" + u.CleanQueryString(placement) + "','" + u.CleanQueryString(target) + "','" + u.CleanQueryString(gclid) + "');SELECT @@IDENTITY as id";
+                                        + "'" + u.CleanQueryString(utm_campaign) + "','" + u.CleanQueryString(Applying_year) + "','In Process',getdate(),'0','" + u.CleanQueryString(Bcodes) + "','" + salesForceId + "','" + u.CleanQueryString(typeofgender) + "','" + u.CleanQueryString(sfStatus) + "'," + SF_Flag + ",'" + dataSource + "','" + u.CleanQueryString(subSource) + "','" + u.CleanQueryString(nricity) + "','" + u.CleanQueryString(applicationmade) + "','" + u.CleanQueryString(Mcode) + "','" + u.CleanQueryString(nrischoolcity) + "','" + u.CleanQueryString(program1) + "','" + u.CleanQueryString(program2) + "','" + u.CleanQueryString(program3) + "','" + u.CleanQueryString(schoolname) + "','" + u.CleanQueryString(schoolcountry) + "','" + u.CleanQueryString(otherschoolcountry) + "','" + u.CleanQueryString(term) + "','" + u.CleanQueryString(device) + "','" + u.CleanQueryString(creative) + "','" + u.CleanQueryString(loc_physical_ms) + "','" + u.CleanQueryString(adgroup) + "','" + u.CleanQueryString(placement) + "','" + u.CleanQueryString(target) + "','" + u.CleanQueryString(gclid) + "');SELECT @@IDENTITY as id";
 
                                 DataSet dsAssignsm = dbu.executeQuery(q1);
                                 if (dsAssignsm != null && dsAssignsm.Tables.Count > 0)
@@ -309,7 +309,7 @@ namespace bratalix.Controllers
                                     Session["phone"] = phone;
                                     Session["course"] = course;
                                     Session["sourse"] = source;
-                                    Session["coachinginstitute"] = id1;
+                                    Session["coachinginstitute"] = coaching;
                                     Session["typeofnation"] = typeofnation;
 
 
@@ -327,38 +327,38 @@ namespace bratalix.Controllers
                                     Session["sfb_otherschoolcountry"] = otherschoolcountry;
                                     Session["sfb_schoolname"] = schoolname;
 
-                                    Session["SalesForceID"] = spid;
+                                    Session["SalesForceID"] = salesForceId;
                                     Session["typeofgender"] = typeofgender;
                                     Session["sfb_gender"] = typeofgender;
 
 
                                     if (study == "UG") { Session["studytype"] = 1; } else if (study == "PG") { Session["studytype"] = 2; } else if (study == "Integrated") { Session["studytype"] = 3; }
-                                    var student_id = Convert.ToString(id1new);
+                                    var student_id = Convert.ToString(newStudentId);
                                     Session["student_id"] = student_id;
 
                                     string q2 = "insert into tb_student_application_support(student_id,complete_stage)values('" + student_id + "',1)";
                                     DataSet dsAssignsm1_ = dbu.executeQuery(q2);
                                     if (dsAssignsm1_ != null)
                                     {
-                                        var sr = "";
-                                        var sr1 = "";
-                                        var sr2 = "";
+                                        var thankyousms = "";
+                                        var smsResult = "";
+                                        var mailResult = "";
 
                                         Session["stage"] = 1;
-                                        x = "true";
+                                        result = "true";
 
-                                        int a = generateappno(student_id, courseid, Applying_year);
+                                        int appno = generateappno(student_id, courseid, Applying_year);
                                         string pass = CreateRandomPassword(6);
-                                        if (a != 0 && pass != "")
+                                        if (appno != 0 && pass != "")
                                         {
-                                            Session["appno"] = a;
+                                            Session["appno"] = appno;
 
 
                                             var EnPassword = cr.Encrypt(pass);
-                                            sr = "Account verified. Your Application Number is :" + a + " OBLENIX User name is :" + email + " Password: " + pass + ", Team OBLENIX";
+                                            thankyousms = "Account verified. Your Application Number is :" + appno + " OBLENIX User name is :" + email + " Password: " + pass + ", Team OBLENIX";
 
 
-                                            string q12 = "update student_online set password='" + EnPassword + "',appno='" + a + "' where studid='" + student_id + "'";
+                                            string q12 = "update student_online set password='" + EnPassword + "',appno='" + appno + "' where studid='" + student_id + "'";
                                             DataSet dsAssignsm2 = dbu.executeQuery(q12);
                                             if (dsAssignsm2 != null)
                                             {
@@ -384,17 +384,17 @@ namespace bratalix.Controllers
                                                 sforcedata = sforcedata + "\"ModeOfApplication\":\"" + HttpUtility.JavaScriptStringEncode(getModeOfApplicationName(applicationmade)) + "\",";
                                                 sforcedata = sforcedata + "\"EnterScore\":\"" + HttpUtility.JavaScriptStringEncode(jeescore == "" ? "0.00" : getdecumalvalue(jeescore)) + "\",";
                                                 sforcedata = sforcedata + "\"Status\":\"ANP- Verified\",";
-                                                sforcedata = sforcedata + "\"DataSource\":\"" + HttpUtility.JavaScriptStringEncode(SourceSource) + "\",";
+                                                sforcedata = sforcedata + "\"DataSource\":\"" + HttpUtility.JavaScriptStringEncode(dataSource) + "\",";
                                                 sforcedata = sforcedata + "\"Source\":\"" + HttpUtility.JavaScriptStringEncode(utm_source) + "\",";
-                                                sforcedata = sforcedata + "\"SubSource\":\"" + HttpUtility.JavaScriptStringEncode(SourceSource1) + "\",";
+                                                sforcedata = sforcedata + "\"SubSource\":\"" + HttpUtility.JavaScriptStringEncode(subSource) + "\",";
                                                 sforcedata = sforcedata + "\"ApplingYear\":\"" + HttpUtility.JavaScriptStringEncode(Applying_year) + "\",";
-                                                sforcedata = sforcedata + "\"ApplicationNo\":\"" + a + "\",";
+                                                sforcedata = sforcedata + "\"ApplicationNo\":\"" + appno + "\",";
                                                 sforcedata = sforcedata + "\"AgentCode\":\"" + HttpUtility.JavaScriptStringEncode(Bcode) + "\",";
                                                 sforcedata = sforcedata + "\"PrefferSpecialization\":\"" + HttpUtility.JavaScriptStringEncode(specialization) + "\",";
                                                 sforcedata = sforcedata + "\"schoolcity\":\"" + HttpUtility.JavaScriptStringEncode(nrischoolcity) + "\",";
                                                 sforcedata = sforcedata + "\"SourceMedium\":\"" + HttpUtility.JavaScriptStringEncode(utm_medium) + "\",";
                                                 sforcedata = sforcedata + "\"SourceCampaign\":\"" + HttpUtility.JavaScriptStringEncode(utm_campaign) + "\",";
-                                                sforcedata = sforcedata + "\"csid\":\"" + HttpUtility.JavaScriptStringEncode(Convert.ToString(getprogramCSCode(id2))) + "\",";
+                                                sforcedata = sforcedata + "\"csid\":\"" + HttpUtility.JavaScriptStringEncode(Convert.ToString(getprogramCSCode(program1))) + "\",";
                                                 sforcedata = sforcedata + "\"SourceTerm\":\"" + HttpUtility.JavaScriptStringEncode(term) + "\",";
                                                 sforcedata = sforcedata + "\"device\":\"" + HttpUtility.JavaScriptStringEncode(device) + "\",";
                                                 sforcedata = sforcedata + "\"creative\":\"" + HttpUtility.JavaScriptStringEncode(creative) + "\",";
@@ -459,16 +459,16 @@ namespace bratalix.Controllers
                                                                         {
                                                                             if (!string.IsNullOrEmpty(item3["id"]))
                                                                             {
-                                                                                spid = Convert.ToString(item3["id"]);
-                                                                                logger.write("//// SalesForce-S1-" + firstname + "-" + email + "-" + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Status: Sucess" + spid + " /////");
-                                                                                loggersummary.write("//// SalesForce-S1-" + firstname + "-" + email + "-" + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Status: Sucess" + spid + " /////");
+                                                                                salesForceId = Convert.ToString(item3["id"]);
+                                                                                logger.write("//// SalesForce-S1-" + firstname + "-" + email + "-" + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Status: Sucess" + salesForceId + " /////");
+                                                                                loggersummary.write("//// SalesForce-S1-" + firstname + "-" + email + "-" + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Status: Sucess" + salesForceId + " /////");
                                                                             }
                                                                         }
                                                                         else
                                                                         {
-                                                                            string m11 = Convert.ToString(item3["message"]);
-                                                                            ss += m11;
-                                                                            logger.write("//// SalesForce-S1:-" + firstname + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + m11 + " /////");
+                                                                            string message = Convert.ToString(item3["message"]);
+                                                                            sfStatus += message;
+                                                                            logger.write("//// SalesForce-S1:-" + firstname + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + message + " /////");
                                                                         }
                                                                     }
 
@@ -481,18 +481,18 @@ namespace bratalix.Controllers
                                                                 {
                                                                     var Responsereader = new StreamReader(exc.Response.GetResponseStream());
                                                                     var errorText = Responsereader.ReadToEnd();
-                                                                    ss = ss + errorText;
+                                                                    sfStatus = sfStatus + errorText;
                                                                     logger.write("//// SalesForce-S1-Request" + firstname + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + errorText + " /////");
                                                                 }
                                                                 catch (Exception ec)
                                                                 {
-                                                                    ss = ss + exc.Message;
+                                                                    sfStatus = sfStatus + exc.Message;
                                                                 }
                                                             }
                                                         }
                                                         else
                                                         {
-                                                            ss = ss + Convert.ToString(item["access_token"]);
+                                                            sfStatus = sfStatus + Convert.ToString(item["access_token"]);
                                                             logger.write("//// SalesForce-S1-AccessToken :-" + firstname + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + (item["access_token"]) + " /////");
                                                         }
                                                     }
@@ -503,21 +503,21 @@ namespace bratalix.Controllers
                                                     {
                                                         var Responsereader = new StreamReader(exc.Response.GetResponseStream());
                                                         var errorText = Responsereader.ReadToEnd();
-                                                        ss = ss + errorText;
+                                                        sfStatus = sfStatus + errorText;
                                                         logger.write("//// SalesForce-S1-TokenRequest" + firstname + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + errorText + " /////");
                                                     }
                                                     catch (Exception ec)
                                                     {
-                                                        ss = ss + exc.Message;
+                                                        sfStatus = sfStatus + exc.Message;
                                                     }
                                                 }
 
-                                                if (!string.IsNullOrEmpty(ss))
+                                                if (!string.IsNullOrEmpty(sfStatus))
                                                 {
-                                                    id12 = 1;
+                                                    SF_Flag = 1;
                                                 }
 
-                                                string q14 = "update student_online set status=1,SalesForceID='" + u.CleanQueryString(spid) + "',SF_Status1='" + u.CleanQueryString(ss) + "',SF_Flag=" + id12 + " where studid='" + student_id + "'";
+                                                string q14 = "update student_online set status=1,SalesForceID='" + u.CleanQueryString(salesForceId) + "',SF_Status1='" + u.CleanQueryString(sfStatus) + "',SF_Flag=" + SF_Flag + " where studid='" + student_id + "'";
                                                 DataSet dsAssignsm4 = dbu.executeQuery(q14);
                                                 if (dsAssignsm4 != null)
                                                 {
@@ -535,8 +535,8 @@ namespace bratalix.Controllers
                                                         string emailupdatesql = "update student_online set mobileverify='1',checkcode='" + otp + "' where studid='" + student_id + "'";
                                                         dbu.executeQuery(emailupdatesql);
                                                     }
-                                                    sr1 = sms_common(sr, Convert.ToString(Session["phone"]).ToString());
-                                                    insert_sms_mail_result(1, 0, sr1, student_id, Convert.ToString(Session["phone"]), "Thankyousms");
+                                                    smsResult = sms_common(thankyousms, Convert.ToString(Session["phone"]).ToString());
+                                                    insert_sms_mail_result(1, 0, smsResult, student_id, Convert.ToString(Session["phone"]), "Thankyousms");
                                                 }
                                                 else if (typeofnation == "nri")
                                                 {
@@ -546,7 +546,7 @@ namespace bratalix.Controllers
 
                                                 //****** Mail Setting ******
 
-                                                string emailadmissionbody = "<b>Dear Applicant,</b>  <br/><br/>  Account verified. Your Application Number is :" + a + "  <br/>  User name :" + email + "  <br/> Password: " + pass + " <br/> <br/>\r\n                                                        To complete the OBLENIX Application Form please visit - <a href='https://apply-portal.example/login'>https://apply-portal.example/login</a> <br/><br/> \r\n                                                        After you complete the application, stay connected, informed and updated about your admission process via the OBLENIX Mobile App. Download now. <br/> <br/>\r\n                                                        Android - <a href='https://play.google.com/store/apps/details?id=com.example.studentapp'>https://play.google.com/store/apps/details?id=com.example.studentapp</a>  <br/> <br/>\r\n                                                        iOS - <a href='https://apps.apple.com/app/id0000000000'>https://apps.apple.com/app/id0000000000</a> <br/> <br/> \r\n                                                        Regards,<br/> \r\n                                                        Team OBLENIX";
+                                                string emailadmissionbody = "<b>Dear Applicant,</b>  <br/><br/>  Account verified. Your Application Number is :" + appno + "  <br/>  User name :" + email + "  <br/> Password: " + pass + " <br/> <br/>\r\n                                                        To complete the OBLENIX Application Form please visit - <a href='https://apply-portal.example/login'>https://apply-portal.example/login</a> <br/><br/> \r\n                                                        After you complete the application, stay connected, informed and updated about your admission process via the OBLENIX Mobile App. Download now. <br/> <br/>\r\n                                                        Android - <a href='https://play.google.com/store/apps/details?id=com.example.studentapp'>https://play.google.com/store/apps/details?id=com.example.studentapp</a>  <br/> <br/>\r\n                                                        iOS - <a href='https://apps.apple.com/app/id0000000000'>https://apps.apple.com/app/id0000000000</a> <br/> <br/> \r\n                                                        Regards,<br/> \r\n                                                        Team OBLENIX";
                                                 string emailadmissionsubject = "OBLENIX | Application Form";
                                                 string emailadmissionsendername = "OBLENIX";
                                                 string emailadmissionsenderemail = "enrollments@apply-portal.example";
@@ -561,8 +561,8 @@ namespace bratalix.Controllers
                                                 email1body += "<tr><td style='padding:10px 0px 0px 10px;'><div style='width: 100%;border-bottom:1px solid #ddd;float:left;'><div style='float: left; width: 338px;'><img src='http://apply-portal.example/img/application/upeslogo.png' style='padding-top: 16px;' alt='OBLENIX' /></div></div></td></tr>";
                                                 email1body += "<br/><br/><br/><br/><tr><td style='padding:10px;'>" + emailadmissionbody + "<br/></td></tr><br/><br/><br/><br/>";
                                                 email1body += "</table>";
-                                                sr2 = mail_common(emailadmissionsendername, emailadmissionsenderemail, email1body, email, emailadmissionsubject, emailadmissionfileattachment);
-                                                insert_sms_mail_result(0, 1, sr2, student_id, Convert.ToString(Session["phone"]), "Thankyoumail");
+                                                mailResult = mail_common(emailadmissionsendername, emailadmissionsenderemail, email1body, email, emailadmissionsubject, emailadmissionfileattachment);
+                                                insert_sms_mail_result(0, 1, mailResult, student_id, Convert.ToString(Session["phone"]), "Thankyoumail");
 
                                                 // Email Verify
                                                 string mailsubject = "OBLENIX | Application Form | Verify Email ID";
@@ -577,7 +577,7 @@ namespace bratalix.Controllers
                                                 _1emailbody += "</table>";
                                                 mail_common(emailadmissionsendername, emailadmissionsenderemail, _1emailbody, email, mailsubject, emailadmissionfileattachment);
 
-                                                x = "true";
+                                                result = "true";
                                             }
                                         }
                                         else
@@ -595,9 +595,9 @@ namespace bratalix.Controllers
             catch (Exception ex)
             {
                 errorlog(ex.ToString(), "insertstage1", "form", Convert.ToInt32(Session["student_id"]));
-                x = ex.ToString();
+                result = ex.ToString();
             }
-            return Json(x, JsonRequestBehavior.AllowGet);
+            return Json(result, JsonRequestBehavior.AllowGet);
         }
     }
 }
