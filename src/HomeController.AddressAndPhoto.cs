@@ -31,12 +31,12 @@ namespace bratalix.Controllers
         [System.Web.Mvc.HttpPost]
         public ActionResult Apply(string caste, string domicile, string address1, string address2, string pincode, string address3, string cid, string nriaddress, string typeofnation, string hdnstudentid, string examcity1, string examcity2, string typeofgender, string address4, string address5, string address6)
         {
-            string redirecturl = ViewBag.student_id;
-            int nextprocessshowautomatic = 0;
+            string studentname = ViewBag.student_id;
+            int appno = 0;
             if (hdnstudentid != null)
             {
-                redirecturl = getstudentnameqrystring(hdnstudentid);
-                nextprocessshowautomatic = getappnoqrystring(hdnstudentid);
+                studentname = getstudentnameqrystring(hdnstudentid);
+                appno = getappnoqrystring(hdnstudentid);
             }
 
 
@@ -136,26 +136,26 @@ namespace bratalix.Controllers
 
 
                     string str4 = "";
-                    int SF_FLag4 = 0;
+                    int SF_Flag = 0;
 
                     string sfId4 = getSalesForceId(Convert.ToString(Session["student_id"]));
                     Session["appno"] = getappnoqrystring(Convert.ToString(Session["student_id"]));
 
 
                     #region New JSON
-                    var strAuthJson = "{\"data\":{";
-                    strAuthJson = strAuthJson + "\"id\":\"" + HttpUtility.JavaScriptStringEncode(sfId4) + "\",";
-                    strAuthJson = strAuthJson + "\"Citypreference1\":\"" + HttpUtility.JavaScriptStringEncode(examcity1) + "\",";
-                    strAuthJson = strAuthJson + "\"Citypreference2\":\"" + HttpUtility.JavaScriptStringEncode(examcity2) + "\",";
-                    strAuthJson = strAuthJson + "\"Category\":\"" + HttpUtility.JavaScriptStringEncode(getCategoryName(caste)) + "\",";
-                    strAuthJson = strAuthJson + "\"Areyoudomicileofuttrakhand\":\"" + HttpUtility.JavaScriptStringEncode(domicile) + "\",";
-                    strAuthJson = strAuthJson + "\"Houseno\":\"" + HttpUtility.JavaScriptStringEncode(address1) + "\",";
-                    strAuthJson = strAuthJson + "\"Careof\":\"" + HttpUtility.JavaScriptStringEncode(address2) + "\",";
-                    strAuthJson = strAuthJson + "\"Address\":\"" + HttpUtility.JavaScriptStringEncode(address3) + "\",";
-                    strAuthJson = strAuthJson + "\"Pincode\":\"" + HttpUtility.JavaScriptStringEncode(pincode) + "\",";
-                    strAuthJson = strAuthJson + "\"ApplicationNo\":\"" + Session["appno"].ToString() + "\",";                    
-                    strAuthJson = strAuthJson + "\"Company\":\"OBLENIX\"";
-                    strAuthJson = strAuthJson + "}}";
+                    var leadData = "{\"data\":{";
+                    leadData = leadData + "\"id\":\"" + HttpUtility.JavaScriptStringEncode(sfId4) + "\",";
+                    leadData = leadData + "\"Citypreference1\":\"" + HttpUtility.JavaScriptStringEncode(examcity1) + "\",";
+                    leadData = leadData + "\"Citypreference2\":\"" + HttpUtility.JavaScriptStringEncode(examcity2) + "\",";
+                    leadData = leadData + "\"Category\":\"" + HttpUtility.JavaScriptStringEncode(getCategoryName(caste)) + "\",";
+                    leadData = leadData + "\"Areyoudomicileofuttrakhand\":\"" + HttpUtility.JavaScriptStringEncode(domicile) + "\",";
+                    leadData = leadData + "\"Houseno\":\"" + HttpUtility.JavaScriptStringEncode(address1) + "\",";
+                    leadData = leadData + "\"Careof\":\"" + HttpUtility.JavaScriptStringEncode(address2) + "\",";
+                    leadData = leadData + "\"Address\":\"" + HttpUtility.JavaScriptStringEncode(address3) + "\",";
+                    leadData = leadData + "\"Pincode\":\"" + HttpUtility.JavaScriptStringEncode(pincode) + "\",";
+                    leadData = leadData + "\"ApplicationNo\":\"" + Session["appno"].ToString() + "\",";                    
+                    leadData = leadData + "\"Company\":\"OBLENIX\"";
+                    leadData = leadData + "}}";
 
 
                     try
@@ -166,7 +166,7 @@ namespace bratalix.Controllers
                         httpWebRequest4.Method = "POST";
                         using (var oauthStreamWriter = new StreamWriter(httpWebRequest4.GetRequestStream()))
                         {
-                            logger.write("//// SalesForce-S4-TokenRequest " + Session["phone"].ToString() + "-" + Session["email"].ToString() + "-" + DateTime.Now.Date.ToString("dd/MM/yyyy") + " --- Request Data" + strAuthJson + "/////");
+                            logger.write("//// SalesForce-S4-TokenRequest " + Session["phone"].ToString() + "-" + Session["email"].ToString() + "-" + DateTime.Now.Date.ToString("dd/MM/yyyy") + " --- Request Data" + leadData + "/////");
 
 
                             oauthStreamWriter.Flush();
@@ -194,13 +194,13 @@ namespace bratalix.Controllers
                                         httpWebRequest4.Headers.Add("authorization", accesstoken);
                                         httpWebRequest4.ContentType = "application/json";
                                         httpWebRequest4.Method = "POST";
-                                        httpWebRequest4.ContentLength = Encoding.UTF8.GetByteCount(strAuthJson);
+                                        httpWebRequest4.ContentLength = Encoding.UTF8.GetByteCount(leadData);
                                        httpWebRequest4.KeepAlive = false;
 
                                         using (var streamWriter1 = new StreamWriter(httpWebRequest4.GetRequestStream()))
                                         {
 
-                                            streamWriter1.Write(strAuthJson);
+                                            streamWriter1.Write(leadData);
                                            
                                         }
 
@@ -224,9 +224,9 @@ namespace bratalix.Controllers
                                                 }
                                                 else
                                                 {
-                                                    string str7 = Convert.ToString(responseobjText["message"]);
-                                                    str4 = str4 + str7;
-                                                    logger.write("//// SalesForce-S1:-" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + str7 + " /////");
+                                                    string message = Convert.ToString(responseobjText["message"]);
+                                                    str4 = str4 + message;
+                                                    logger.write("//// SalesForce-S1:-" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + message + " /////");
                                                 }
 
 
@@ -243,11 +243,10 @@ namespace bratalix.Controllers
                                     }
                                     catch (WebException e)
                                     {
-                                        string responseText7;
-                                        responseText7 = ReadErrorResponse(e);
-                                        str4 = str4 + responseText7;
+                                        string errorResponse = ReadErrorResponse(e);
+                                        str4 = str4 + errorResponse;
 
-                                        logger.write("//// SalesForce-S4-Request" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + responseText7 + " /////");
+                                        logger.write("//// SalesForce-S4-Request" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + errorResponse + " /////");
                                     }
                                 }
                                 else
@@ -261,11 +260,10 @@ namespace bratalix.Controllers
                     }
                     catch (WebException e)
                     {
-                        string responseText6;
-                        responseText6 = ReadErrorResponse(e);
-                        str4 = str4 + responseText6;
+                        string errorResponse = ReadErrorResponse(e);
+                        str4 = str4 + errorResponse;
 
-                        logger.write("//// SalesForce-S4-TokenRequest" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + responseText6 + " /////");
+                        logger.write("//// SalesForce-S4-TokenRequest" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + errorResponse + " /////");
 
 
 
@@ -275,20 +273,20 @@ namespace bratalix.Controllers
 
                     if (!String.IsNullOrEmpty(str4))
                     {
-                        SF_FLag4 = 1;
+                        SF_Flag = 1;
                     }
                     else
                     {
 
 
-                        int salesflagResult7 = getSalesForceException(Convert.ToString(Session["student_id"]));
+                        int exceptionCount = getSalesForceException(Convert.ToString(Session["student_id"]));
 
-                        if (salesflagResult7 > 0)
-                            SF_FLag4 = 1;
+                        if (exceptionCount > 0)
+                            SF_Flag = 1;
                     }
 
 
-                    query = "update student_online set category='" + u.CleanQueryString(caste) + "', domicle='" + u.CleanQueryString(domicile) + "', address_permanent1='" + u.CleanQueryString(address_permanent1) + "',address_permanent2='" + u.CleanQueryString(address2) + "',address_permanent3='" + u.CleanQueryString(address3) + "' ,address_permanent4='" + u.CleanQueryString(address4) + "',address_permanent5='" + u.CleanQueryString(address5) + "',address_permanent6='" + u.CleanQueryString(address6) + "',Ppincode='" + u.CleanQueryString(pincode) + "',fillstatus='Complete', uploadimg='" + u.CleanQueryString(picname) + "',trdate=getdate(),examcity='" + u.CleanQueryString(examcity1) + "',examcity2='" + u.CleanQueryString(examcity2) + "',SF_Status4='" + u.CleanQueryString(str4) + "',SF_Flag=" + SF_FLag4 + "  where studid=" + Convert.ToInt32(Session["student_id"]) + " ";
+                    query = "update student_online set category='" + u.CleanQueryString(caste) + "', domicle='" + u.CleanQueryString(domicile) + "', address_permanent1='" + u.CleanQueryString(address_permanent1) + "',address_permanent2='" + u.CleanQueryString(address2) + "',address_permanent3='" + u.CleanQueryString(address3) + "' ,address_permanent4='" + u.CleanQueryString(address4) + "',address_permanent5='" + u.CleanQueryString(address5) + "',address_permanent6='" + u.CleanQueryString(address6) + "',Ppincode='" + u.CleanQueryString(pincode) + "',fillstatus='Complete', uploadimg='" + u.CleanQueryString(picname) + "',trdate=getdate(),examcity='" + u.CleanQueryString(examcity1) + "',examcity2='" + u.CleanQueryString(examcity2) + "',SF_Status4='" + u.CleanQueryString(str4) + "',SF_Flag=" + SF_Flag + "  where studid=" + Convert.ToInt32(Session["student_id"]) + " ";
 
 
                     DataSet ds = dbu.executeQuery(query);
