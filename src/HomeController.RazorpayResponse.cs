@@ -24,10 +24,9 @@ namespace bratalix.Controllers
         public ActionResult ResponseRazorpay()
         {
 
-            string msg = "failurepayment";
+            string action = "failurepayment";
             string razorpay_payment_id = Request.QueryString["razorpay_payment_id"];
             int student_id = Convert.ToInt32(Session["student_id"]);
-            Dictionary<string, object> input = new Dictionary<string, object>();
             string key = System.Configuration.ConfigurationManager.AppSettings["RAZOR_Key"].ToString();
             string secret = System.Configuration.ConfigurationManager.AppSettings["RAZOR_key_secret"].ToString();
             RazorpayClient client = new RazorpayClient(key, secret);
@@ -54,10 +53,10 @@ namespace bratalix.Controllers
                         if (Request.QueryString["razorpay_signature"] == null || !IsRazorpaySignatureValid(attributes))
                         {
                             text1 = "TXN_FAILURE";
-                            String FailedGatewayName = Session["appno"].ToString();
+                            String failedOrderInfo = Session["appno"].ToString();
 
                             String query3 = @"insert into tb_student_application_Payment_List(feepayment,paymentdate,amount,orderInfo,transactionNo,vpcmessage,Payment_mode,response,ORDERID)
-                                                values('1',getdate(),'" + Session["amount"] + "','" + FailedGatewayName + "','" + EscapeSql(razorpay_payment_id) + "','" + text1 + @"','Pay with RazorPay','','" + EscapeSql(Request.QueryString["razorpay_order_id"]) + @"')";
+                                                values('1',getdate(),'" + Session["amount"] + "','" + failedOrderInfo + "','" + EscapeSql(razorpay_payment_id) + "','" + text1 + @"','Pay with RazorPay','','" + EscapeSql(Request.QueryString["razorpay_order_id"]) + @"')";
                             DataSet dst3 = dbu.executeQuery(query3);
                             loggerpgpt.write("Response Json :" + query3);
                              return RedirectToAction("Apply", new
@@ -79,9 +78,7 @@ namespace bratalix.Controllers
                         String BANKTXNID = "NA";
                         String BANKNAME = "NA";
                         String CHECKSUMHASH = "NA";
-                        String GatewayName = "NA";
-                        string key_id = key;
-                        string key_secret = secret;
+                        String orderInfo = "NA";
 
                         string paymentID = Session["paymentId"].ToString();
 
@@ -90,10 +87,8 @@ namespace bratalix.Controllers
                         WebRequest request = WebRequest.Create(url);
                         request.Method = "GET";
 
-                        request.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.Default.GetBytes(key_id + ":" + key_secret));
+                        request.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.Default.GetBytes(key + ":" + secret));
                         HttpWebResponse response = request.GetResponse() as HttpWebResponse;
-                        HttpWebResponse HWresponse = response;
-                        var headers = response.Headers;
                         var encoding = ASCIIEncoding.ASCII;
                         using (var reader = new StreamReader(response.GetResponseStream(), encoding))
                         {
@@ -120,7 +115,7 @@ namespace bratalix.Controllers
                             GATEWAYNAME = "";
                             BANKTXNID = "";
                             CHECKSUMHASH = "";
-                            GatewayName = Session["appno"].ToString(); ;
+                            orderInfo = Session["appno"].ToString();
                         }
 
                         string info = "";
@@ -155,7 +150,7 @@ namespace bratalix.Controllers
                             {
                                 String query2 = @"insert into tb_student_application_Payment_List(feepayment,paymentdate,amount,orderInfo,
                                                 transactionNo,vpcmessage,Payment_mode,response,ORDERID)
-                                                values('1',getdate(),'" + TXNAMOUNT.ToString() + "','" + GatewayName + "','" + TXNID + "','" + STATUS + @"','Pay with RazorPay','"+ CHECKSUMHASH + @"','"+ORDERID.ToString()+@"')";
+                                                values('1',getdate(),'" + TXNAMOUNT.ToString() + "','" + orderInfo + "','" + TXNID + "','" + STATUS + @"','Pay with RazorPay','"+ CHECKSUMHASH + @"','"+ORDERID.ToString()+@"')";
                                 DataSet dst2 = dbu.executeQuery(query2);
                                 loggerpgpt.write("Response Json :"+query2);
                                 if (STATUS == "TXN_SUCCESS")
@@ -235,12 +230,12 @@ namespace bratalix.Controllers
                                                 }
                                                 string userName = fname;
                                                 String proID = leadid;
-                                                string st2 = "";
-                                                int SF = 0;
-                                                string SFURL = getSalesForceId(Convert.ToString(Session["student_id"]));
+                                                string sfStatus = "";
+                                                int SF_Flag = 0;
+                                                string salesForceId = getSalesForceId(Convert.ToString(Session["student_id"]));
                                                 #region "Creating Json Construct For FeePayment in SalesForce"
                                                 string arq = "{\"data\":{";
-                                                arq = arq + "\"id\":\"" + SFURL + "\",";
+                                                arq = arq + "\"id\":\"" + salesForceId + "\",";
                                                 arq += "\"paymentmode\":\"Pay with RazorPay\",";
                                                 arq = arq + "\"paymentsubmode\":\"" + PAYMENTMODE + "\",";
                                                 arq += "\"paymentstatus\":\"Paid\",";
@@ -303,20 +298,20 @@ namespace bratalix.Controllers
                                                                             {
                                                                                 if (!string.IsNullOrEmpty(dyObjleadid["id"]))
                                                                                 {
-                                                                                    logger.write("//// SalesForce-S1-" + userName + "-" + aemail + "-" + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Status: Sucess" + SFURL + " /////");
-                                                                                    loggersummary.write("//// SalesForce-S1-" + userName + "-" + aemail + "-" + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Status: Sucess" + SFURL + " /////");
+                                                                                    logger.write("//// SalesForce-S1-" + userName + "-" + aemail + "-" + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Status: Sucess" + salesForceId + " /////");
+                                                                                    loggersummary.write("//// SalesForce-S1-" + userName + "-" + aemail + "-" + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Status: Sucess" + salesForceId + " /////");
                                                                                 }
                                                                             }
                                                                             else
                                                                             {
                                                                                 text1 = Convert.ToString(dyObjleadid["message"]);
-                                                                                st2 += text1;
+                                                                                sfStatus += text1;
                                                                                 logger.write("//// SalesForce-S1:-" + userName + " - " + aemail + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + text1 + " /////");
                                                                             }
                                                                         }
                                                                         else
                                                                         {
-                                                                            st2 += Convert.ToString(responseLead);
+                                                                            sfStatus += Convert.ToString(responseLead);
                                                                         }
                                                                         logger.write("//// SalesForce-S3-" + userName + " - " + aemail + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Response Data:" + responseLead);
                                                                     }
@@ -324,13 +319,13 @@ namespace bratalix.Controllers
                                                                 catch (WebException ex)
                                                                 {
                                                                     var defResponse = ReadErrorResponse(ex);
-                                                                    st2 += defResponse;
+                                                                    sfStatus += defResponse;
                                                                     logger.write("//// SalesForce-S3-Paytm-Request" + userName + " - " + aemail + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + defResponse + " /////");
                                                                 }
                                                             }
                                                             else
                                                             {
-                                                                st2 += Convert.ToString(dynObj1["access_token"]);
+                                                                sfStatus += Convert.ToString(dynObj1["access_token"]);
                                                                 logger.write("//// SalesForce-S3-Paytm-AccessToken :-" + userName + " - " + aemail + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + dynObj1["access_token"] + " /////");
                                                             }
                                                         }
@@ -339,23 +334,23 @@ namespace bratalix.Controllers
                                                 catch (WebException ex)
                                                 {
                                                     var defResponse1 = ReadErrorResponse(ex);
-                                                    st2 += defResponse1;
+                                                    sfStatus += defResponse1;
                                                     logger.write("//// SalesForce-S3-Paytm-TokenRequest" + userName + " - " + Convert.ToString(Session["email"]) + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + defResponse1 + " /////");
                                                 }
-                                                if (!string.IsNullOrEmpty(st2))
+                                                if (!string.IsNullOrEmpty(sfStatus))
                                                 {
-                                                    SF = 1;
+                                                    SF_Flag = 1;
                                                 }
                                                 else
                                                 {
-                                                    int stuId = getSalesForceException(Convert.ToString(Session["student_id"]));
-                                                    if (stuId > 0)
-                                                        SF = 1;
+                                                    int exceptionCount = getSalesForceException(Convert.ToString(Session["student_id"]));
+                                                    if (exceptionCount > 0)
+                                                        SF_Flag = 1;
                                                 }
                                                 #endregion
                                                 #region "Update Entry"
                                                 string updateQuery = "";
-                                                updateQuery = "update student_online set SF_Status3='" + u.CleanQueryString(st2) + "',SF_Flag=" + SF + " where studid=" + Convert.ToInt32(Session["student_id"]) + " ";
+                                                updateQuery = "update student_online set SF_Status3='" + u.CleanQueryString(sfStatus) + "',SF_Flag=" + SF_Flag + " where studid=" + Convert.ToInt32(Session["student_id"]) + " ";
 
                                                 DataSet Updtdata = dbu.executeQuery(updateQuery);
 
@@ -379,7 +374,7 @@ namespace bratalix.Controllers
                             catch (Exception ex)
                             {
                                 loggerpgpt.write("///////////////////Payment Log For STUDENT APP NO: " + ORDERID + " Catch MSG :" + ex.StackTrace.ToString()+ ex.Message);
-                                msg = "failurepayment";
+                                action = "failurepayment";
                             }
                         }
                     }
@@ -391,11 +386,11 @@ namespace bratalix.Controllers
                 else
                 {
                     text1 = "TXN_FAILURE";
-                    String GatewayName = Session["appno"].ToString();
+                    String orderInfo = Session["appno"].ToString();
 
                     String query3 = @"insert into tb_student_application_Payment_List(feepayment,paymentdate,amount,orderInfo,
                                                 transactionNo,vpcmessage,Payment_mode,response,ORDERID)
-                                                values('1',getdate(),'" + Session["amount"] + "','" + GatewayName + "','" + EscapeSql(razorpay_payment_id) + "','" + text1 + @"','Pay with RazorPay','','"+ EscapeSql(Request.QueryString["razorpay_order_id"]) + @"')";
+                                                values('1',getdate(),'" + Session["amount"] + "','" + orderInfo + "','" + EscapeSql(razorpay_payment_id) + "','" + text1 + @"','Pay with RazorPay','','"+ EscapeSql(Request.QueryString["razorpay_order_id"]) + @"')";
                     DataSet dst3 = dbu.executeQuery(query3);
                     loggerpgpt.write("Response Json :" + query3);
                     return RedirectToAction("Apply", new
@@ -406,7 +401,7 @@ namespace bratalix.Controllers
             }
             catch (Exception ex)
             { }
-            return RedirectToAction(msg);
+            return RedirectToAction(action);
         }
 
         private bool IsRazorpaySignatureValid(Dictionary<string, string> attributes)
