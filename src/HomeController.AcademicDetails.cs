@@ -177,9 +177,9 @@ namespace bratalix.Controllers
                                             else
                                             {
 
-                                                var example = Convert.ToString(jsonObject["message"]);
-                                                Response_StatusMessages = Response_StatusMessages + example;
-                                                logger.write("//// SalesForce-S1:-" + studName + " - " + Studmailid + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + example + " /////");
+                                                var message = Convert.ToString(jsonObject["message"]);
+                                                Response_StatusMessages = Response_StatusMessages + message;
+                                                logger.write("//// SalesForce-S1:-" + studName + " - " + Studmailid + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + message + " /////");
                                             }
 
 
@@ -206,8 +206,8 @@ namespace bratalix.Controllers
                                 else
                                 {
 
-                                    var example = Convert.ToString(TokenJsonObject["access_token"]);
-                                    Response_StatusMessages = Response_StatusMessages + example;
+                                    var message = Convert.ToString(TokenJsonObject["access_token"]);
+                                    Response_StatusMessages = Response_StatusMessages + message;
                                     logger.write("//// SalesForce-S2-AccessToken :-" + studName + " - " + Studmailid + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + Convert.ToString(TokenJsonObject["access_token"]) + " /////");
                                 }
 

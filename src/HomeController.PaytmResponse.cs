@@ -81,7 +81,7 @@ namespace bratalix.Controllers
 
             bool checksumValid = IsGatewayChecksumValid(merchantkey, CHECKSUMHASH);
 
-            string Switch = "failurepayment";
+            string action = "failurepayment";
 
             String ResponseData = "";
             ResponseData += "/****/ ORDERID : " + ORDERIDR;
@@ -144,12 +144,12 @@ namespace bratalix.Controllers
                 postjson = postjson.Replace("\\", "").Replace(":\"{", ":{").Replace("}\",", "},"); //For formatting JSON
 
 
-                string urlll = requestParamList + postjson;
-                logger.write(urlll);
+                string url = requestParamList + postjson;
+                logger.write(url);
 
 
                 logger.write(postjson);
-                HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(urlll);
+                HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
                 httpWebRequest.Headers.Add("ContentType", "application/json");
                 httpWebRequest.Method = "POST";
                 using (StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
@@ -159,11 +159,11 @@ namespace bratalix.Controllers
 
 
 
-                HttpWebResponse httpResponse12 = (HttpWebResponse)httpWebRequest.GetResponse();
+                HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
 
-                using (StreamReader streamReade1r = new StreamReader(httpResponse12.GetResponseStream()))
+                using (StreamReader streamReader = new StreamReader(httpResponse.GetResponseStream()))
                 {
-                    ResponseJasonData = streamReade1r.ReadToEnd();
+                    ResponseJasonData = streamReader.ReadToEnd();
                     loggerpgpt.write("Response Json :" + ResponseJasonData);
                 }
             }
@@ -298,10 +298,10 @@ namespace bratalix.Controllers
                                                 {
 
 
-                                                    string retVal = "Bearer " + data["access_token"];
+                                                    string token = "Bearer " + data["access_token"];
                                                     /* Request For Send json data to SalesForce.*/
                                                     req_SF = (HttpWebRequest)WebRequest.Create((SalesForceLeadStep3));
-                                                    req_SF.Headers.Add("authorization", retVal);
+                                                    req_SF.Headers.Add("authorization", token);
                                                     req_SF.ContentType = "application/json";
                                                     req_SF.Method = "POST";
                                                     req_SF.ContentLength = dataBody.Length;
@@ -349,9 +349,9 @@ namespace bratalix.Controllers
 
                                                 catch (WebException wex)
                                                 {
-                                                    var send_req = ReadErrorResponse(wex);
-                                                    fpsfResult += send_req;
-                                                    logger.write("//// SalesForce-S3-Paytm-Request" + firstName + " - " + emailId + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + send_req + " /////");
+                                                    var errorResponse = ReadErrorResponse(wex);
+                                                    fpsfResult += errorResponse;
+                                                    logger.write("//// SalesForce-S3-Paytm-Request" + firstName + " - " + emailId + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + errorResponse + " /////");
                                                 }
                                             }
                                             else
@@ -365,9 +365,9 @@ namespace bratalix.Controllers
                                 }
                                 catch (WebException wex)
                                 {
-                                    var send_req = ReadErrorResponse(wex);
-                                    fpsfResult += send_req;
-                                    logger.write("//// SalesForce-S3-Paytm-TokenRequest" + firstName + " - " + Convert.ToString(Session["email"]) + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + send_req + " /////");
+                                    var errorResponse = ReadErrorResponse(wex);
+                                    fpsfResult += errorResponse;
+                                    logger.write("//// SalesForce-S3-Paytm-TokenRequest" + firstName + " - " + Convert.ToString(Session["email"]) + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + errorResponse + " /////");
 
                                 }
 
@@ -403,13 +403,13 @@ namespace bratalix.Controllers
             {
                 loggerpgpt.write("///////////////////Payment Log For STUDENT APP NO: " + ORDERIDR + " Catch MSG :" + ex.StackTrace.ToString() + ex.Message);
 
-                Switch = "failurepayment";
+                action = "failurepayment";
 
 
             }
 
 
-            return RedirectToAction(Switch);
+            return RedirectToAction(action);
 
         }
 

@@ -39,12 +39,12 @@ namespace bratalix.Controllers
                     string result = streamReader.ReadToEnd();
 
 
-                var sSearializer = new JavaScriptSerializer();
+                var serializer = new JavaScriptSerializer();
                 dynamic d = "";
 
                 if (result != null && result != "")
                 {
-                    d = sSearializer.Deserialize<object>(result);
+                    d = serializer.Deserialize<object>(result);
                     if (d["ProspectID"] != null && d["ProspectID"] != "")
                     {
                         leadId = Convert.ToString(d["ProspectID"]);
@@ -83,12 +83,12 @@ namespace bratalix.Controllers
                     string result = streamReader.ReadToEnd();
 
 
-                    var sSearializer = new JavaScriptSerializer();
+                    var serializer = new JavaScriptSerializer();
                     dynamic t = "";
 
                     if (result != null && result != "")
                     {
-                        t = sSearializer.Deserialize<object>(result);
+                        t = serializer.Deserialize<object>(result);
                         if (t["ProspectID"] != null && t["ProspectID"] != "")
                         {
                             leadId = Convert.ToString(t["ProspectID"]);

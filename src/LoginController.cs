@@ -159,7 +159,7 @@ namespace bratalix.Controllers
         //mail function 
         public string mail_common(string fromname, string fromaddress, string body, string email, string subject, string cc)
         {
-            string strQuery = "";
+            string result = "";
             try
             {
                 ma.is_html = true;
@@ -173,19 +173,19 @@ namespace bratalix.Controllers
                     ma.cc = cc;
                 }
                 ma.bcc = "";
-                strQuery = ma.send();
+                result = ma.send();
             }
             catch (Exception ex)
             {
-                strQuery = ex.ToString();
+                result = ex.ToString();
             }
-            return strQuery;
+            return result;
         }
 
         // sms common function 
         public string sms_common(string msg, string mobile)
         {
-            string strQuery = "";
+            string response = "";
             string smssendSuccess = "";
             try
             {
@@ -199,16 +199,16 @@ namespace bratalix.Controllers
 
                     using (System.IO.StreamReader sr = new System.IO.StreamReader(objResponse.GetResponseStream()))
                     {
-                        strQuery = sr.ReadToEnd();
+                        response = sr.ReadToEnd();
                         // Close and clean up the StreamReader
                         sr.Close();
                     }
                 }
                 catch (Exception ex)
                 {
-                    strQuery = ex.ToString();
+                    response = ex.ToString();
                 }
-                if (strQuery.Contains("<ERROR>"))
+                if (response.Contains("<ERROR>"))
                 {
 
                     smssendSuccess = "false";
@@ -298,7 +298,7 @@ namespace bratalix.Controllers
 
                 try
                 {
-                    string body1 = "OBLENIX";
+                    string fromname = "OBLENIX";
                     string fromaddress = "enrollments@university.example";
                     string subject = "OBLENIX | Application Form OTP";
                     string cc = "";
@@ -308,7 +308,7 @@ namespace bratalix.Controllers
                     body = "<b>Dear " + fname + ",</b>  <br/> <br/>";
                     body = body + "Thank you for showing interest in OBLENIX Dehradun. Your OTP to access OBLENIX application form is " + R + ". <br/> <br/>";
                     body = body = body + "Regards,<br/>Team OBLENIX <br/>";
-                    string dd = mail_common(body1, fromaddress, body, email, subject, cc);
+                    string dd = mail_common(fromname, fromaddress, body, email, subject, cc);
                      sendmail = true;
                     
 
@@ -344,12 +344,12 @@ namespace bratalix.Controllers
                     type = "otp not send" + "###" + "0";
 
                     errorlog(type, "smsotp", "smsotp", Convert.ToInt32(Session["student_id"]));
-                    string body1 = "OBLENIX";
+                    string fromname = "OBLENIX";
                     string fromaddress = "enrollments@university.example";
                     string subject = "error otp";
                     string cc = "dev1@vendor.example";
                     string to = "dev3@vendor.example";
-                    string dd = mail_common(body1, fromaddress, type, to, subject, cc);
+                    string dd = mail_common(fromname, fromaddress, type, to, subject, cc);
                 }
 
                 // insert into sms_log               
@@ -364,12 +364,12 @@ namespace bratalix.Controllers
             {
                 type = sx.ToString();
                 errorlog(sx.ToString(), "smsotp", "smsotp", Convert.ToInt32(Session["student_id"]));
-                string body1 = "OBLENIX";
+                string fromname = "OBLENIX";
                 string fromaddress = "enrollments@university.example";
                 string subject = "error otp";
                 string cc = "dev1@vendor.example";
                 string to = "dev3@vendor.example";
-                string dd = mail_common(body1, fromaddress, type, to, subject, cc);
+                string dd = mail_common(fromname, fromaddress, type, to, subject, cc);
             }
 
 
