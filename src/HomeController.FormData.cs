@@ -176,7 +176,7 @@ namespace bratalix.Controllers
                 str += "<option Value='0' selected >Select Year *</option> ";
                 for (int i = 0; i < yourloop; i++)
                 {
-                    str += "<option Value='" + Convert.ToInt32(minyear + i).ToString() + "' >" + Convert.ToInt32(minyear + i).ToString() + "</option> ";
+                    str += "<option Value='" + (minyear + i).ToString() + "' >" + (minyear + i).ToString() + "</option> ";
                 }
             }
             else if (type == "noapplyingug")
@@ -184,7 +184,7 @@ namespace bratalix.Controllers
                 str += "<option Value='0' selected >Select Year *</option> ";
                 for (int i = 0; i < yourloop; i++)
                 {
-                    str += "<option Value='" + Convert.ToInt32(minyear + i).ToString() + "' >" + Convert.ToInt32(minyear + i).ToString() + "</option> ";
+                    str += "<option Value='" + (minyear + i).ToString() + "' >" + (minyear + i).ToString() + "</option> ";
                 }
 
             }
@@ -202,7 +202,7 @@ namespace bratalix.Controllers
                 str += "<option Value='0' selected >Select Year *</option> ";
                 for (int i = 0; i < yourloop; i++)
                 {
-                    str += "<option Value='" + Convert.ToInt32(minyear + i).ToString() + "' >" + Convert.ToInt32(minyear + i).ToString() + "</option> ";
+                    str += "<option Value='" + (minyear + i).ToString() + "' >" + (minyear + i).ToString() + "</option> ";
                 }
 
             }
@@ -211,7 +211,7 @@ namespace bratalix.Controllers
                 str += "<option Value='0' selected >Select Year *</option> ";
                 for (int i = 0; i < yourloop; i++)
                 {
-                    str += "<option Value='" + Convert.ToInt32(minyear + i).ToString() + "' >" + Convert.ToInt32(minyear + i).ToString() + "</option> ";
+                    str += "<option Value='" + (minyear + i).ToString() + "' >" + (minyear + i).ToString() + "</option> ";
                 }
             }
             else if (type == "yes")

@@ -85,7 +85,7 @@ namespace bratalix.Controllers
                             rng.GetBytes(rndBytes);
                         }
                         string strHash = Generatehash512(Convert.ToBase64String(rndBytes) + DateTime.Now);
-                        txnid = strHash.ToString().Substring(0, 20);
+                        txnid = strHash.Substring(0, 20);
                     }
                     else
                     {
@@ -183,18 +183,15 @@ namespace bratalix.Controllers
                     }
                     if (!string.IsNullOrEmpty(hash))
                     {
-                        var hash1 = hash;
-                        var txnid1 = txnid;
-                        var key = MERCHANT_KEY;
-                        var q1 = "update student_online set merchTxnRef='" + txnid1.Replace("'", "''") + "' where studid='" + Convert.ToInt32(Session["student_id"]) + "'";
+                        var q1 = "update student_online set merchTxnRef='" + txnid.Replace("'", "''") + "' where studid='" + Convert.ToInt32(Session["student_id"]) + "'";
 
                         DataSet ds1 = dbu.executeQuery(q1);
                         if (ds1 != null)
                         {
                             Hashtable data = new Hashtable(); // adding values in hash table for data post
-                            data.Add("hash", hash1);
-                            data.Add("key", key);
-                            data.Add("txnid", txnid1);
+                            data.Add("hash", hash);
+                            data.Add("key", MERCHANT_KEY);
+                            data.Add("txnid", txnid);
                             string AmountForm = Convert.ToDecimal(amo.Trim()).ToString("g29");
                             amo = AmountForm;
                             data.Add("amount", AmountForm);

@@ -150,7 +150,7 @@ namespace bratalix.Controllers
                             {
                                 String query2 = @"insert into tb_student_application_Payment_List(feepayment,paymentdate,amount,orderInfo,
                                                 transactionNo,vpcmessage,Payment_mode,response,ORDERID)
-                                                values('1',getdate(),'" + TXNAMOUNT.ToString() + "','" + orderInfo + "','" + TXNID + "','" + STATUS + @"','Pay with RazorPay','"+ CHECKSUMHASH + @"','"+ORDERID.ToString()+@"')";
+                                                values('1',getdate(),'" + TXNAMOUNT + "','" + orderInfo + "','" + TXNID + "','" + STATUS + @"','Pay with RazorPay','"+ CHECKSUMHASH + @"','"+ORDERID+@"')";
                                 DataSet dst2 = dbu.executeQuery(query2);
                                 loggerpgpt.write("Response Json :"+query2);
                                 if (STATUS == "TXN_SUCCESS")
@@ -165,7 +165,7 @@ namespace bratalix.Controllers
                                         appno = Session["appno"].ToString();
                                     }
 
-                                    string query = "update student_online set amount='" + TXNAMOUNT.ToString() + "', feepayment='1',paymentdate=getdate(),orderInfo='" + ORDERID + @"',transactionNo='" + TXNID + "',vpcmessage='" + STATUS + "',Payment_mode='Pay with Razor',paymentsubmode='" + PAYMENTMODE + "' where studid='" + Convert.ToInt32(Session["student_id"]) + "'";
+                                    string query = "update student_online set amount='" + TXNAMOUNT + "', feepayment='1',paymentdate=getdate(),orderInfo='" + ORDERID + @"',transactionNo='" + TXNID + "',vpcmessage='" + STATUS + "',Payment_mode='Pay with Razor',paymentsubmode='" + PAYMENTMODE + "' where studid='" + Convert.ToInt32(Session["student_id"]) + "'";
                                     DataSet dst = dbu.executeQuery(query);
 
                                     string query1 = "update tb_student_application_support set complete_stage='2' where student_id='" + Convert.ToInt32(Session["student_id"]) + "'";
@@ -190,7 +190,7 @@ namespace bratalix.Controllers
                                         Session["student_id"] = Convert.ToInt32(studdetails.Tables[0].Rows[0]["studid"]);
                                         Session["appno"] = Convert.ToInt32(studdetails.Tables[0].Rows[0]["appno"]);
                                     }
-                                    string query = "update student_online set amount='" + TXNAMOUNT.ToString() + "', feepayment='1',paymentdate=getdate(),orderInfo='" + Convert.ToString(Session["appno"]) + "',transactionNo='" + TXNID + "',vpcmessage='" + STATUS + "',Payment_mode='Pay with Razor',paymentsubmode='" + PAYMENTMODE + "' where studid='" + Convert.ToInt32(Session["student_id"]) + "'";
+                                    string query = "update student_online set amount='" + TXNAMOUNT + "', feepayment='1',paymentdate=getdate(),orderInfo='" + Convert.ToString(Session["appno"]) + "',transactionNo='" + TXNID + "',vpcmessage='" + STATUS + "',Payment_mode='Pay with Razor',paymentsubmode='" + PAYMENTMODE + "' where studid='" + Convert.ToInt32(Session["student_id"]) + "'";
                                     DataSet dst = dbu.executeQuery(query);
                                     if (dst != null)
                                     {

@@ -61,18 +61,18 @@ namespace bratalix.Controllers
                         switch (cidindividual.Length.ToString())
                         {
                             case "1":
-                                program1 = cidindividual[0].ToString();
+                                program1 = cidindividual[0];
                                 specialization = getprogramname(program1);
                                 break;
                             case "2":
-                                program1 = cidindividual[0].ToString();
-                                program2 = cidindividual[1].ToString();
+                                program1 = cidindividual[0];
+                                program2 = cidindividual[1];
                                 specialization = getprogramname(program1) + "; " + getprogramname(program2);
                                 break;
                             case "3":
-                                program1 = cidindividual[0].ToString();
-                                program2 = cidindividual[1].ToString();
-                                program3 = cidindividual[2].ToString();
+                                program1 = cidindividual[0];
+                                program2 = cidindividual[1];
+                                program3 = cidindividual[2];
                                 specialization = getprogramname(program1) + "; " + getprogramname(program2) + "; " + getprogramname(program3);
                                 break;                            
                             default:
@@ -535,7 +535,7 @@ namespace bratalix.Controllers
                                                         string emailupdatesql = "update student_online set mobileverify='1',checkcode='" + otp + "' where studid='" + student_id + "'";
                                                         dbu.executeQuery(emailupdatesql);
                                                     }
-                                                    smsResult = sms_common(thankyousms, Convert.ToString(Session["phone"]).ToString());
+                                                    smsResult = sms_common(thankyousms, Convert.ToString(Session["phone"]));
                                                     insert_sms_mail_result(1, 0, smsResult, student_id, Convert.ToString(Session["phone"]), "Thankyousms");
                                                 }
                                                 else if (typeofnation == "nri")

@@ -383,7 +383,7 @@ namespace bratalix.Controllers
             try
             {
                 string strQuery = "insert into tb_1002_error_log(error_msg,error_action,error_type,created_on,student_id)" +
-              "values('" + objUtil.SqlFriendly(error_msg) + "','" + error_action + "','" + error_type + "',getdate(),'" + Convert.ToInt32(student_id) + "')";
+              "values('" + objUtil.SqlFriendly(error_msg) + "','" + error_action + "','" + error_type + "',getdate(),'" + student_id + "')";
                 System.Data.DataSet ds = objDBU.executeQuery(strQuery);
                 if (ds != null)
                 {
